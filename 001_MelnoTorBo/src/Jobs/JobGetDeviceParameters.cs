@@ -139,12 +139,5 @@ namespace MelnoTor.Bo.Jobs
                 _AsyncResult.HandleException(ex);
             }
         }
-        internal class ParameterInfo
-        {
-            public int Id { get; set; }
-            public string Name { get; set; }
-            public string Label { get; set; }
-            public uFDI.Infrastructure.Datatypes.DataType DataType { get; set; }
-        }
     }
 }

@@ -1,4 +1,3 @@
-using MelnoTor.Bo.COMM;
 using Fdt;
 using Fdt.Datatypes;
 using Fdt.Dtm.DataAccess;

@@ -1,0 +1,126 @@
+// Stand-in for the FDT frame application that hosts the DTM: the DTM component it hands to the DTM (runtime
+// information, functions whose UI function events it records, logger, frame UI), the online and offline
+// communication, and the UI messaging that hands a user interface function's request messages to the DTM's
+// connector and the DTM's events back. Plain: it records what the DTM shows and sends.
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using Fdt;
+using Fdt.Dtm;
+using Fdt.Dtm.CommonComponent.Contract;
+using Fdt.Dtm.CommonComponent.Contract.UserInterface;
+using Fdt.Dtm.CommonComponent.Infrastructure.DtmOperations;
+using uDTM.Common;
+using uDTM.Common.DtmCommunication;
+using uDTM2.Base.Common;
+
+namespace Frame
+{
+    public class DtmComponent : IDtmComponent, IRuntimeInformation, IDtmFunctions, IDtmLogger, IFrameApplication
+    {
+        public DtmComponent(string dtmRootPath, IdentityInfo dtmIdentity, object dtmSystemTag)
+        {
+            DtmRootPath = dtmRootPath;
+            DtmIdentity = dtmIdentity;
+            DtmSystemTag = dtmSystemTag;
+        }
+
+        public IRuntimeInformation RuntimeInformation => this;
+
+        public IDtmFunctions Functions => this;
+
+        public IDtmLogger Logger => this;
+
+        public IFrameApplication FrameApplication => this;
+
+        public IFrameUi FrameUi => new FrameUi(Messages);
+
+        public string DtmRootPath { get; }
+
+        public IdentityInfo DtmIdentity { get; }
+
+        public object DtmSystemTag { get; }
+
+        /// <summary>The UI function events the DTM sent, in order.</summary>
+        public List<DtmEventMessage> Events { get; } = new List<DtmEventMessage>();
+
+        /// <summary>The messages the DTM showed in the frame's message box.</summary>
+        public List<string> Messages { get; } = new List<string>();
+
+        public List<string> Errors { get; } = new List<string>();
+
+        public event Action<DtmEventMessage> EventSent;
+
+        public void SendUiFunctionEvent(DtmEventMessage eventMessage)
+        {
+            lock (Events)
+            {
+                Events.Add(eventMessage);
+            }
+
+            EventSent?.Invoke(eventMessage);
+        }
+
+        public void LogError(object sender, string message)
+        {
+            lock (Errors)
+            {
+                Errors.Add(message);
+            }
+        }
+
+        public void LogError(object sender, Exception exception, string message) => LogError(sender, message + " " + exception.Message);
+    }
+
+    public class FrameUi : IFrameUi
+    {
+        private readonly List<string> _Messages;
+
+        public FrameUi(List<string> messages) { _Messages = messages; }
+
+        public MessageBoxResult ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+        {
+            _Messages.Add(messageBoxText);
+            return MessageBoxResult.OK;
+        }
+    }
+
+    public class OnlineCommunication : IOnlineCommunication
+    {
+        public Device Device { get; } = new Device();
+    }
+
+    public class OfflineCommunication : IOfflineCommunication { }
+
+    /// <summary>The UI messaging of a user interface function, joined to the DTM's connector.</summary>
+    public class UiMessaging : IDtmUiMessaging
+    {
+        private readonly UserInterfaceConnectorBase _Connector;
+
+        public UiMessaging(DtmComponent dtmComponent, UserInterfaceConnectorBase connector)
+        {
+            _Connector = connector;
+            dtmComponent.EventSent += eventMessage => DtmSpecificEventOccured?.Invoke(new FdtList<DtmEventMessage> { eventMessage });
+        }
+
+        public event DtmSpecificEventHandler DtmSpecificEventOccured;
+
+        public IAsyncResult BeginSendMessages(FdtList<DtmRequestMessage> requestMessages, DtmOperationCancellationToken cancellationToken = null, AsyncCallback callback = null, object asyncState = null)
+        {
+            var operation = new AsyncOperation<IEnumerable<DtmResponseMessage>>(callback, asyncState);
+            try
+            {
+                operation.Complete(_Connector.SendMessages(requestMessages).Wait());
+            }
+            catch (Exception exception)
+            {
+                operation.HandleException(exception);
+            }
+
+            return operation;
+        }
+
+        public Fdt.ServiceContract.DtmInterfaces.Ui.FdtList<DtmResponseMessage> EndSendMessages(IAsyncResult asyncResult) =>
+            new Fdt.ServiceContract.DtmInterfaces.Ui.FdtList<DtmResponseMessage>(((AsyncOperation<IEnumerable<DtmResponseMessage>>)asyncResult).Wait());
+    }
+}
