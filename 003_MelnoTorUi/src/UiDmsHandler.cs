@@ -6,8 +6,6 @@ using uFDI.Infrastructure;
 using uFDI.Infrastructure.Datatypes;
 using uFDI.Infrastructure.DeviceAccess;
 using uFdiDtmIDataAccess = uFDI.Infrastructure.DeviceAccess;
-using uFdiDtm2 = uFdiDtm2.Messages;
-using uFdiDtm = uFdiDtm;
 using uFdiDtm2Data = uFdiDtm.DataContracts;
 using Fdt.Dtm.CommonComponent.Contract.UserInterface;
 using Fdt;
@@ -21,6 +19,8 @@ using uFdiDtm2.Messages;
 namespace MelnoTor.Ui
 
 {
+using uFdiDtm2 = uFdiDtm2.Messages;
+using uFdiDtm = uFdiDtm;
     public class UiDmsHandler : uFdiDtm.DeviceUI.IUiDmsHandler, IDisposable
     {
         protected Dictionary<string, IAsyncResult> _InvokeIdMap = null;

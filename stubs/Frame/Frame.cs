@@ -4,6 +4,7 @@
 // connector and the DTM's events back. Plain: it records what the DTM shows and sends.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using Fdt;
 using Fdt.Dtm;
@@ -16,6 +17,25 @@ using uDTM2.Base.Common;
 
 namespace Frame
 {
+    /// <summary>The frame's installation of the DTM's FDI packages (the sample package shipped beside this assembly).</summary>
+    public static class DtmSetup
+    {
+        /// <summary>Copies the packages to where the DTM looks for them: the common application data of its vendor and name.</summary>
+        public static string InstallPackages(IdentityInfo dtmIdentity)
+        {
+            string source = Path.Combine(Path.GetDirectoryName(typeof(DtmSetup).Assembly.Location), "Package");
+            string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), dtmIdentity.Vendor, dtmIdentity.Name, "Package");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(target, file.Substring(source.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
+
+            return target;
+        }
+    }
+
     public class DtmComponent : IDtmComponent, IRuntimeInformation, IDtmFunctions, IDtmLogger, IFrameApplication
     {
         public DtmComponent(string dtmRootPath, IdentityInfo dtmIdentity, object dtmSystemTag)

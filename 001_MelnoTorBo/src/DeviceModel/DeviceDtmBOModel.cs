@@ -204,8 +204,8 @@ namespace MelnoTor.Bo.DeviceModel
             DeviceInitializationJob job = _JobManager.CreateJob(typeof(DeviceInitializationJob), dtmName, PackageInfoPath, _LanguageID, _FdiService, errorCallback, _JobManager, _Log) as DeviceInitializationJob;
             if (job != null)
             {
-                asyncResult = _JobManager.BeginJob(job.JobId, callback, asyncState);
                 job.OnDeviceInitialized += OnDeviceInitialized;
+                asyncResult = _JobManager.BeginJob(job.JobId, callback, asyncState);
 
             }
             _Log.Info(string.Format("DeviceDtmBOModel :: BeginInitialize: Returning asyncOperation {0} ", asyncResult));
@@ -1126,8 +1126,8 @@ namespace MelnoTor.Bo.DeviceModel
                                         if (parameter != null)
                                         {
 
-                                            readspecifiers.Add(new ReadSpecifier(new NodeSpecifier(parameter.NodePath, false), AttributeType.DataType));
                                             readspecifiers.Add(new ReadSpecifier(new NodeSpecifier(parameter.NodePath, false), AttributeType.Label));
+                                            readspecifiers.Add(new ReadSpecifier(new NodeSpecifier(parameter.NodePath, false), AttributeType.DataType));
                                         }
                                     }
                                     if (readspecifiers.Count > 0)
