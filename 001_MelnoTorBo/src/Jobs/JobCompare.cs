@@ -97,6 +97,7 @@ namespace MelnoTor.Bo.Jobs
                     if (otherDataSetParameter != null && !instanceParameter.Value.Equals(otherDataSetParameter.Value))
                     {
                         isDifferent = true;
+                        compareResult.IsDifferent = true;
                         string message = string.Format("Instance value = {0}, Other Instance value = {1}", instanceParameter.Value, otherDataSetParameter.Value);
                         ComparisonDetails detail = new ComparisonDetails { Label = instanceParameter.Name, ValueInInstanceDataSet = instanceParameter.Value.ToString(), ValueInReference = otherDataSetParameter.Value.ToString(), Descriptor = message };
                         compareResult.Details.Add(detail);

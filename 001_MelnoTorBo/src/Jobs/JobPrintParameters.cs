@@ -89,12 +89,12 @@ namespace MelnoTor.Bo.Jobs
 
             printParameters.ReportGroupInfo = new List<ReportGroupInfo>();   
 
-            if (!Directory.Exists(Path.Combine(binPath, "AppData\\Report")))
+            if (!Directory.Exists(Path.Combine(binPath, "AppData", "Report")))
             {
                 _AsyncResult.Complete();
                 return;
             }
-            printDescriptors = Directory.GetFiles(Path.Combine(binPath, "AppData\\Report"));
+            printDescriptors = Directory.GetFiles(Path.Combine(binPath, "AppData", "Report"));
 
             if (printDescriptors.Count() != 0)
             {
