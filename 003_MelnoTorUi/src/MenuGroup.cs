@@ -1,15 +1,20 @@
 namespace MelnoTor.Ui
 {
     /// <summary>
-    /// The groups of the package's root menus: those read from and written to the device (online)
-    /// and those of the instance data set (offline).
+    /// The menu groups a parameter function loads, named as ParameterFunction names them.
     /// </summary>
-    internal enum MenuGroup
+    internal sealed class MenuGroup
     {
-        /// <summary>The online root menus.</summary>
-        Online,
+        /// <summary>The offline root menus (the instance data set).</summary>
+        public static readonly MenuGroup Offline = new MenuGroup("OfflineMenuGroup");
 
-        /// <summary>The offline root menus.</summary>
-        Offline
+        private readonly string _Name;
+
+        private MenuGroup(string name)
+        {
+            _Name = name;
+        }
+
+        public override string ToString() => _Name;
     }
 }

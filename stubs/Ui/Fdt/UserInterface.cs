@@ -3,7 +3,6 @@
 // DTM's user interface function (the function's component with its frame function, logger, UI messaging and
 // frame UI; the DTM's type and the user's information), the attributes that declare a UI function, its
 // standard and application specific actions, and the FDT progress callback. Plain: data and contracts only.
-#if STUBS_UI
 using System;
 using Fdt.Dtm;
 using Fdt.Dtm.CommonComponent.Contract;
@@ -162,4 +161,3 @@ namespace Fdt.Dtm.CommonComponent.Contract.UserInterface
         UserInfo GetUserInfo();
     }
 }
-#endif

@@ -3,7 +3,6 @@
 // initializes it, asks for its control, hands it event messages and standard or custom actions, closes it),
 // the UI model interface of a device DTM, and the toolkit's progress callback of a UI function.
 // Plain: the members the user interface functions override or use, no behaviour.
-#if STUBS_UI
 using System;
 using System.Windows.Threading;
 using Fdt;
@@ -93,4 +92,3 @@ namespace uDTM2.Base.DeviceDtm
         bool DisableUserInterface(bool value);
     }
 }
-#endif

@@ -3,7 +3,6 @@
 // the DTM), the device UI host's view model with its identification header, and the edit contexts in which
 // the UI's changes wait until they are committed (Apply) or reverted (Revert) through the DMS handler.
 // Plain: no pages are rendered; an edit context's changes are what the renderer marks in HasChanges.
-#if STUBS_UI
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -365,4 +364,3 @@ namespace uFdiDtm.DeviceUI.ViewModel
         #endregion
     }
 }
-#endif

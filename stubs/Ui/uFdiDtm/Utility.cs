@@ -1,7 +1,6 @@
 // Stand-in for the FDI DTM runtime's common utilities (uFdiDtm.Common.Utility): the asynchronous operation
 // that its code completes by hand. Plain: Execute runs the operation on a worker thread; the first SetComplete
 // completes it (and calls the callback), and an operation that ends without completing completes with default.
-#if STUBS_UI
 using System;
 using System.Threading;
 using uDTM.Common;
@@ -87,4 +86,3 @@ namespace uFdiDtm.Common.Utility
         }
     }
 }
-#endif
