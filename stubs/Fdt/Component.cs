@@ -77,8 +77,6 @@ namespace Fdt.Dtm.CommonComponent.Infrastructure.DtmOperations
 
         public DtmOperationCancellationToken CancellationToken { get; } = new DtmOperationCancellationToken();
 
-        public void Cancel() => CancellationToken.IsCancellationRequested = true;
-
         public void SetResult(T result)
         {
             if (Interlocked.Exchange(ref _IsCompleted, 1) == 0)

@@ -183,12 +183,9 @@ namespace Fdt.Dtm.CommonComponent.Contract.Configuration
             CommunicationCapability capability, DeviceClassification classification) : base(identity)
         {
             DatasetFormatId = datasetFormatId;
-            Classification = classification;
         }
 
         public DatasetFormatId DatasetFormatId { get; }
-
-        public DeviceClassification Classification { get; }
 
         public string Date { get; set; }
 

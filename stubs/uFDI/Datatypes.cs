@@ -80,8 +80,6 @@ namespace uFDI.Infrastructure.Datatypes
         public uint Index { get; set; }
 
         public LocalizedText Label { get; set; }
-
-        public override string ToString() => Label == null ? Index.ToString() : Label.Text;
     }
 
     /// <summary>An array of values, such as a value range (low, high) or the entries of an enumeration.</summary>
@@ -97,15 +95,11 @@ namespace uFDI.Infrastructure.Datatypes
         public LocalizedText(string text) { Text = text; }
 
         public string Text { get; set; }
-
-        public override string ToString() => Text;
     }
 
     /// <summary>Engineering unit information.</summary>
     public class EUInfo
     {
         public LocalizedText DisplayName { get; set; }
-
-        public override string ToString() => DisplayName == null ? string.Empty : DisplayName.Text;
     }
 }

@@ -81,19 +81,11 @@ namespace uFDI.Infrastructure.DeviceAccess
     public class SubscriptionId
     {
         public uint Id { get; set; }
-
-        public override bool Equals(object obj) => obj is SubscriptionId other && other.Id == Id;
-
-        public override int GetHashCode() => (int)Id;
     }
 
     public class MonitoredItemId
     {
         public uint Id { get; set; }
-
-        public override bool Equals(object obj) => obj is MonitoredItemId other && other.Id == Id;
-
-        public override int GetHashCode() => (int)Id;
     }
 
     /// <summary>A node to monitor in a subscription.</summary>

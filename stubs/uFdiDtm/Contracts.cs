@@ -118,7 +118,14 @@ namespace uFdiDtm.DataContracts.Catalog
 
     public enum ClassificationId
     {
-        ControlValve, FinalControlElement, ShutdownValve, SolenoidValve, IOCard, IOCardWirelessHARTR, PIDControlling, DriveController, VariableFrequencyDriveAcDrive, Integrator, RTUSoftware, ActuatingControlUnitEVDDM, ActuatorCylindricPneumatic, ActuatorElectric, ActuatorElectricMotorOperated, ActuatorHydraulic, ActuatorPneumatic, ActuatorLinear, ActuatorRotary, BusBridge, Coupler, Gateway, RemoteIOSystem, RemoteIOSystemWirelessHARTR, Repeater, WirelessHARTRRouter, BlockChainSoftware, CloudApp, WirelessImager, ProcessController, PointLevelMeasurementGauge, MagneticTachometer, Analysis, CameraIPCamera, Infrared, SafetyCategoryController, CommDtm, CommDtmWirelessHARTR, Display, ESD, ExplosiveDetector, FireDetector, GasDetector, HiddenDevice, MaterialFlowCounter, Vehicle
+        ControlValve, FinalControlElement, ShutdownValve, SolenoidValve, IOCard, IOCardWirelessHARTR, PIDControlling,
+        DriveController, VariableFrequencyDriveAcDrive, Integrator, RTUSoftware, ActuatingControlUnitEVDDM,
+        ActuatorCylindricPneumatic, ActuatorElectric, ActuatorElectricMotorOperated, ActuatorHydraulic,
+        ActuatorPneumatic, ActuatorLinear, ActuatorRotary, BusBridge, Coupler, Gateway, RemoteIOSystem,
+        RemoteIOSystemWirelessHARTR, Repeater, WirelessHARTRRouter, BlockChainSoftware, CloudApp, WirelessImager,
+        ProcessController, PointLevelMeasurementGauge, MagneticTachometer, Analysis, CameraIPCamera, Infrared,
+        SafetyCategoryController, CommDtm, CommDtmWirelessHARTR, Display, ESD, ExplosiveDetector, FireDetector,
+        GasDetector, HiddenDevice, MaterialFlowCounter, Vehicle
     }
 
     public class CommunicationInterface
