@@ -10,15 +10,7 @@ namespace Fdt
     {
         public enum CategoryType { Undefined }
 
-        public BusCategory(Guid protocolId, CategoryType category)
-        {
-            ProtocolId = protocolId;
-            Category = category;
-        }
-
-        public Guid ProtocolId { get; }
-
-        public CategoryType Category { get; }
+        public BusCategory(Guid protocolId, CategoryType category) { }
     }
 }
 
@@ -79,12 +71,9 @@ namespace Fdt.Dtm.Hart
             DeviceIdentValue<int?> universalRevision, DeviceIdentValue<int?> privateLabelDistributor, DeviceIdentValue<int?> deviceProfile,
             DeviceIdentValue<int?> extendedDeviceType)
         {
-            ProtocolId = protocolId;
             ManufacturerId = manufacturerId;
             DeviceTypeId = deviceTypeId;
         }
-
-        public Guid ProtocolId { get; }
 
         public DeviceIdentValue<int?> ManufacturerId { get; }
 
@@ -97,12 +86,7 @@ namespace Fdt.Dtm.CommonComponent.Contract.Configuration
     [AttributeUsage(AttributeTargets.Class)]
     public class DtmConfigurationAttribute : Attribute
     {
-        public DtmConfigurationAttribute(string name, string[] dependencies)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
+        public DtmConfigurationAttribute(string name, string[] dependencies) { }
     }
 
     public class CompatibleDatasetFormat
@@ -154,13 +138,7 @@ namespace Fdt.Dtm.CommonComponent.Contract.Configuration
 
     public class DeviceIdentInfo<T>
     {
-        public DeviceIdentInfo(DeviceSupportLevel supportLevel, T info)
-        {
-            SupportLevel = supportLevel;
-            Info = info;
-        }
-
-        public DeviceSupportLevel SupportLevel { get; }
+        public DeviceIdentInfo(DeviceSupportLevel supportLevel, T info) { Info = info; }
 
         public T Info { get; }
     }

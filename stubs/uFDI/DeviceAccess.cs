@@ -68,8 +68,6 @@ namespace uFDI.Infrastructure.DeviceAccess
 
     public class WriteResult
     {
-        public string NodePath { get; set; }
-
         public uint ResultCode { get; set; }
     }
 

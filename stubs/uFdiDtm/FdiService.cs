@@ -320,7 +320,7 @@ namespace uFdiDtm.DeviceBO
                         GetEditContext(instance, editContext).Changes[specifier.Node.NodePath] = specifier.Value;
                     }
 
-                    results.Add(new WriteResult { NodePath = specifier.Node.NodePath, ResultCode = (uint)status });
+                    results.Add(new WriteResult { ResultCode = (uint)status });
                 }
 
                 return results;
