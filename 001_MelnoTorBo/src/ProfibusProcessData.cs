@@ -54,7 +54,7 @@ namespace MelnoTor.Bo
                 Label = "AO SP Value",
                 Descriptor = "Description",
                 SignalType = SignalType.Output,
-                IECDatatype = Fdt.Datatypes.IECDatatype.IEC_BYTE,
+                IECDatatype = Fdt.Datatypes.IECDatatype.IEC_REAL,
                 IsLocked = false,
                 IsSafety = false
             };

@@ -56,7 +56,7 @@ namespace MelnoTor.Bo
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
-                                                                    _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::CommitEditContext:Exception occured");
+                                                                    _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::CommitEditContext:Exception occured");
                                                                     operation.SetException(ex);
                                                                 }
                                                                 finally

@@ -39,6 +39,7 @@ namespace MelnoTor.Bo
         private const int RangeCheckFailedStatusCode = 14483456;
 
         private object _ServiceProxyLock = new object();
+        private object _InvokeIdMapLock = new object();
         private Dictionary<string, IAsyncResult> _InvokeIdMap;
         private DeviceDtmBOModel _DeviceBoModel;
         private IFdiService _FdiService;
@@ -333,7 +334,7 @@ namespace MelnoTor.Bo
         {
             if (_DtmComponent == null || _DtmComponent.Functions == null)
             {
-                _DtmComponent.Logger.LogError(this, "UserMessageConnector::OnHandleActionRequest:Failed, _DtmComponent or Function is null");
+                _DtmComponent?.Logger.LogError(this, "UserMessageConnector::OnHandleActionRequest:Failed, _DtmComponent or Function is null");
                 return;
             }
 
@@ -343,7 +344,7 @@ namespace MelnoTor.Bo
         {
             if (_DtmComponent == null || _DtmComponent.Functions == null)
             {
-                _DtmComponent.Logger.LogError(this, "UserMessageConnector::OnDataChanged:Failed, _DtmComponent or Function is null");
+                _DtmComponent?.Logger.LogError(this, "UserMessageConnector::OnDataChanged:Failed, _DtmComponent or Function is null");
                 return;
             }
 
@@ -396,16 +397,23 @@ namespace MelnoTor.Bo
                 return;
             }
 
-            if (_InvokeIdMap == null || !_InvokeIdMap.ContainsKey(cancelRequestMessage.InvokeId))
+            lock (_InvokeIdMapLock)
             {
-                _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: Cancel:Failed to process the request, No AsyncOperation is associate with request invokeId");
-                operation.SetException(new ArgumentNullException(message.ToString()));
-                return;
+                if (_InvokeIdMap == null || !_InvokeIdMap.ContainsKey(cancelRequestMessage.InvokeId))
+                {
+                    _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: Cancel:Failed to process the request, No AsyncOperation is associate with request invokeId");
+                    operation.SetException(new ArgumentNullException(message.ToString()));
+                    return;
+                }
             }
             
             try
             {
-                var asyncResult = _InvokeIdMap[cancelRequestMessage.InvokeId];
+                IAsyncResult asyncResult;
+                lock (_InvokeIdMapLock)
+                {
+                    asyncResult = _InvokeIdMap[cancelRequestMessage.InvokeId];
+                }
 
                 _FdiService.Cancel(cancelRequestMessage.InstanceId, asyncResult);
 
@@ -456,7 +464,7 @@ namespace MelnoTor.Bo
                     if (browseResults == null)
                     {
                         _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: Browse :Browse Result return as  null");
-                        operation.SetException(new ArgumentNullException(browseResults.ToString()));
+                        operation.SetException(new ArgumentNullException(nameof(browseResults)));
                         return;
                     }
 
@@ -467,16 +475,16 @@ namespace MelnoTor.Bo
                 }
                 catch (Exception ex)
                 {
-                    _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::Browse:Exception occured");
+                    _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::Browse:Exception occured");
                     operation.SetException(ex);
                 }
                 finally
                 {
-                    _InvokeIdMap.Remove(browseRequest.InvokeId);
+                    RemoveInvokeId(browseRequest.InvokeId);
                 }
             }, null);
 
-            _InvokeIdMap.Add(browseRequest.InvokeId, asyncResult);
+            AddInvokeId(browseRequest.InvokeId, asyncResult);
         }
 
         #endregion
@@ -506,7 +514,7 @@ namespace MelnoTor.Bo
                                                             if (subscriptionData == null)
                                                             {
                                                                 _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: CreateSubscription :CreateSubscription Result return as  null");
-                                                                operation.SetException(new ArgumentNullException(subscriptionData.ToString()));
+                                                                operation.SetException(new ArgumentNullException(nameof(subscriptionData)));
                                                                 return;
                                                             }
 
@@ -516,7 +524,7 @@ namespace MelnoTor.Bo
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::CreateSubscription:Exception occured");
+                                                            _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::CreateSubscription:Exception occured");
                                                             operation.SetException(ex);
                                                         }
                                                     }, null);
@@ -553,7 +561,7 @@ namespace MelnoTor.Bo
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::DeleteSubscription:Exception occured");
+                                                            _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::DeleteSubscription:Exception occured");
                                                             operation.SetException(ex);
                                                         }
                                                     }, null);
@@ -587,7 +595,7 @@ namespace MelnoTor.Bo
                                                         if (subscribeResult == null)
                                                         {
                                                             _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: Subscribe :Subscribe Result return as  null");
-                                                            operation.SetException(new ArgumentNullException(subscribeResult.ToString()));
+                                                            operation.SetException(new ArgumentNullException(nameof(subscribeResult)));
                                                             return;
                                                         }
 
@@ -598,7 +606,7 @@ namespace MelnoTor.Bo
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::Subscribe:Exception occured");
+                                                        _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::Subscribe:Exception occured");
                                                         operation.SetException(ex);
                                                     }
                                                 }, null);
@@ -631,7 +639,7 @@ namespace MelnoTor.Bo
                                                         if (unSubscribeResult == null)
                                                         {
                                                             _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: Unsubscribe :Unsubscribe Result return as  null");
-                                                            operation.SetException(new ArgumentNullException(unSubscribeResult.ToString()));
+                                                            operation.SetException(new ArgumentNullException(nameof(unSubscribeResult)));
                                                             return;
                                                         }
 
@@ -642,7 +650,7 @@ namespace MelnoTor.Bo
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector :: Unsubscribe:Exception occured");
+                                                        _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector :: Unsubscribe:Exception occured");
                                                         operation.SetException(ex);
                                                     }
                                                 }, null);
@@ -681,7 +689,7 @@ namespace MelnoTor.Bo
                                                             if (readResults == null)
                                                             {
                                                                 _DtmComponent.Logger.LogError(this, "UserInterfaceConnector :: Read :Read Result return as  null");
-                                                                operation.SetException(new ArgumentNullException(readResults.ToString()));
+                                                                operation.SetException(new ArgumentNullException(nameof(readResults)));
                                                                 return;
                                                             }
                                                             
@@ -692,16 +700,16 @@ namespace MelnoTor.Bo
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::Read:Exception occured");
+                                                            _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::Read:Exception occured");
                                                             operation.SetException(ex);
                                                         }
                                                         finally
                                                         {
-                                                            _InvokeIdMap.Remove(readRequestMessage.InvokeId);
+                                                            RemoveInvokeId(readRequestMessage.InvokeId);
                                                         }
                                                     }, null);
 
-            _InvokeIdMap.Add(readRequestMessage.InvokeId, asyncResult);
+            AddInvokeId(readRequestMessage.InvokeId, asyncResult);
         }
 
         #endregion
@@ -747,7 +755,7 @@ namespace MelnoTor.Bo
                                                                 if (writeResults == null)
                                                                 {
                                                                     _DtmComponent.Logger.LogError(this, "UserInterfaceConnector::Write:Write Result return as  null");
-                                                                    operation.SetException(new ArgumentNullException(writeResults.ToString()));
+                                                                    operation.SetException(new ArgumentNullException(nameof(writeResults)));
                                                                     return;
                                                                 }
 
@@ -757,16 +765,16 @@ namespace MelnoTor.Bo
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::Write:Exception occured");
+                                                                _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::Write:Exception occured");
                                                                 operation.SetException(ex);
                                                             }
                                                             finally
                                                             {
-                                                                _InvokeIdMap.Remove(writeRequestMessage.InvokeId);
+                                                                RemoveInvokeId(writeRequestMessage.InvokeId);
                                                             }
                                                         }, null);
 
-                _InvokeIdMap.Add(writeRequestMessage.InvokeId, asyncResult);
+                AddInvokeId(writeRequestMessage.InvokeId, asyncResult);
         }
 
         #endregion
@@ -798,7 +806,7 @@ namespace MelnoTor.Bo
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::InitLock:Exception occured");
+                                                                _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::InitLock:Exception occured");
                                                                 operation.SetException(ex);
                                                             }
                                                         }, null);
@@ -833,7 +841,7 @@ namespace MelnoTor.Bo
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::ExitLock:Exception occured");
+                                                                _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::ExitLock:Exception occured");
                                                                 operation.SetException(ex);
                                                             }
                                                         }, null);
@@ -868,7 +876,7 @@ namespace MelnoTor.Bo
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::InitDirectAccess:Exception occured");
+                                                                _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::InitDirectAccess:Exception occured");
                                                                 operation.SetException(ex);
                                                             }
                                                         }, null);
@@ -903,7 +911,7 @@ namespace MelnoTor.Bo
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::ExitDirectAccess:Exception occured");
+                                                                _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::ExitDirectAccess:Exception occured");
                                                                 operation.SetException(ex);
                                                             }
                                                         }, null);
@@ -945,7 +953,7 @@ namespace MelnoTor.Bo
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::Transfer:Exception occured");
+                                                                _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::Transfer:Exception occured");
                                                                 operation.SetException(ex);
                                                             }
                                                         }, null);
@@ -979,7 +987,7 @@ namespace MelnoTor.Bo
                                                                     if (editContextReference == null)
                                                                     {
                                                                         _DtmComponent.Logger.LogError(this, "UserInterfaceConnector::CreateEditContext Result return as  null");
-                                                                        operation.SetException(new ArgumentNullException(editContextReference.ToString()));
+                                                                        operation.SetException(new ArgumentNullException(nameof(editContextReference)));
                                                                         return;
                                                                     }
 
@@ -988,7 +996,7 @@ namespace MelnoTor.Bo
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
-                                                                    _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::CreateEditContext:Exception occured");
+                                                                    _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::CreateEditContext:Exception occured");
                                                                     operation.SetException(ex);
                                                                 }
                                                             }, null);
@@ -1023,7 +1031,7 @@ namespace MelnoTor.Bo
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
-                                                                    _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::CloseEditContext:Exception occured");
+                                                                    _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::CloseEditContext:Exception occured");
                                                                     operation.SetException(ex);
                                                                 }
                                                             }, null);
@@ -1062,7 +1070,7 @@ namespace MelnoTor.Bo
                                                                     if (invokeActionResult == null)
                                                                     {
                                                                         _DtmComponent.Logger.LogError(this, "UserInterfaceConnector::InvokeAction Result return as  null");
-                                                                        operation.SetException(new ArgumentNullException(invokeActionResult.ToString()));
+                                                                        operation.SetException(new ArgumentNullException(nameof(invokeActionResult)));
                                                                         return;
                                                                     }
 
@@ -1071,15 +1079,15 @@ namespace MelnoTor.Bo
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
-                                                                    _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::InvokeAction:Exception occured");
+                                                                    _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::InvokeAction:Exception occured");
                                                                     operation.SetException(ex);
                                                                 }
                                                                 finally
                                                                 {
-                                                                    _InvokeIdMap.Remove(requestMessage.InvokeId);
+                                                                    RemoveInvokeId(requestMessage.InvokeId);
                                                                 }
                                                             }, null);
-            _InvokeIdMap.Add(requestMessage.InvokeId, asyncResult);
+            AddInvokeId(requestMessage.InvokeId, asyncResult);
         }
 
         #endregion
@@ -1140,7 +1148,7 @@ namespace MelnoTor.Bo
                                                             if (uipDownloadResult == null)
                                                             {
                                                                 _DtmComponent.Logger.LogError(this, "UserInterfaceConnector::GetUipPackageStream Result return as  null");
-                                                                operation.SetException(new ArgumentNullException(uipDownloadResult.ToString()));
+                                                                operation.SetException(new ArgumentNullException(nameof(uipDownloadResult)));
                                                                 return;
                                                             }
 
@@ -1150,7 +1158,7 @@ namespace MelnoTor.Bo
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::GetUipPackageStream:Exception occured");
+                                                            _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::GetUipPackageStream:Exception occured");
                                                             operation.SetException(ex);
                                                         }
                                                     }, null);
@@ -1220,6 +1228,34 @@ namespace MelnoTor.Bo
             return msg;
         }
 
+        /// <summary>
+        /// Keeps an operation by its invoke id while it is pending, so that it can be cancelled
+        /// </summary>
+        /// <param name="invokeId">The invoke id.</param>
+        /// <param name="asyncResult">The operation.</param>
+        private void AddInvokeId(string invokeId, IAsyncResult asyncResult)
+        {
+            lock (_InvokeIdMapLock)
+            {
+                if (!asyncResult.IsCompleted)
+                {
+                    _InvokeIdMap.Add(invokeId, asyncResult);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Forgets the operation of an invoke id once it is completed
+        /// </summary>
+        /// <param name="invokeId">The invoke id.</param>
+        private void RemoveInvokeId(string invokeId)
+        {
+            lock (_InvokeIdMapLock)
+            {
+                _InvokeIdMap?.Remove(invokeId);
+            }
+        }
+
         private void GetLoopWarningVariables()
         {
             EditContextReference editContextReference = EditContextReference.OnlineParameters;
@@ -1233,7 +1269,7 @@ namespace MelnoTor.Bo
                     }
                     catch (Exception ex)
                     {
-                        _DtmComponent.Logger.LogError(this, ex, "UserInterfaceConnector::GetLoopWarningVariables:Exception occured");
+                        _DtmComponent?.Logger.LogError(this, ex, "UserInterfaceConnector::GetLoopWarningVariables:Exception occured");
                     }
                     
                 }, null);                
@@ -1307,10 +1343,13 @@ namespace MelnoTor.Bo
                     _FdiService = null;
                 }
 
-                if (_InvokeIdMap != null)
+                lock (_InvokeIdMapLock)
                 {
-                    _InvokeIdMap.Clear();
-                    _InvokeIdMap = null;
+                    if (_InvokeIdMap != null)
+                    {
+                        _InvokeIdMap.Clear();
+                        _InvokeIdMap = null;
+                    }
                 }
 
                 #endregion

@@ -37,7 +37,7 @@ namespace Fdt.Datatypes
         public Datatype Datatype { get; set; }
     }
 
-    public enum IECDatatype { IEC_BYTE }
+    public enum IECDatatype { IEC_BYTE, IEC_REAL }
 
     public class SignedByteValue : DataValue { public SignedByteValue(sbyte value) : base(DataType.SByte, value) { } }
 

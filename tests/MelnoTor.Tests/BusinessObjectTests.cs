@@ -5,8 +5,11 @@ using Fdt.Datatypes;
 using Fdt.Dtm;
 using Fdt.Dtm.DataAccess;
 using Fdt.Dtm.IO;
+using MelnoTor.Bo.DeviceModel;
+using MelnoTor.Bo.Jobs;
 using uDTM.Common.DataContracts;
 using uFDI.Infrastructure.Datatypes;
+using uFDI.Infrastructure.DeviceAccess;
 using uFdiDtm.DeviceBO;
 using Xunit;
 
@@ -59,6 +62,11 @@ namespace MelnoTor.Tests
             Assert.False(dtm.Bo.EndValidateDevice(dtm.Bo.BeginValidateDevice(Guid.NewGuid(), m => dtm.Error = m, null, null)));
             Assert.StartsWith("Invalid Device Type code is connected.", dtm.Error);
             Assert.Contains("0x1234", dtm.Error);
+
+            dtm.Device.DeviceModel = "none";
+            IAsyncResult unreadable = dtm.Bo.BeginValidateDevice(Guid.NewGuid(), m => dtm.Error = m, null, null);
+            Assert.True(unreadable.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
+            Assert.Throws<FormatException>(() => dtm.Bo.EndValidateDevice(unreadable));
         }
 
         [Fact]
@@ -82,14 +90,39 @@ namespace MelnoTor.Tests
         }
 
         [Fact]
-        public void SingleDeviceWriteChangesTheDevice()
+        public void SingleDeviceReadAnswersEachRequestWithItsOwnValue()
         {
             var dtm = new Dtm();
             dtm.Connect();
             DataInfo deviceData = dtm.Bo.EndGetDeviceDataInfo(dtm.Bo.BeginGetDeviceDataInfo(p => { }, null, null));
-            ResponseInfo written = dtm.Bo.EndSingleDeviceWrite(dtm.Bo.BeginSingleDeviceWrite(Dtm.Write(Dtm.IdOf(deviceData, Damping), new FloatValue(7)), p => { }, null, null)).Single();
-            Assert.Equal(QualityIndicator.Good, written.Quality.Indicator);
+            string[] ids = { Dtm.IdOf(deviceData, "/ParameterSet/gas_concentration"), Dtm.IdOf(deviceData, Damping), Dtm.IdOf(deviceData, Tag) };
+            dtm.Device.SetValue(Tag, new BinaryValue(new byte[] { 1 }));
+            List<ResponseInfo> read = dtm.Bo.EndSingleDeviceRead(dtm.Bo.BeginSingleDeviceRead(Dtm.Reads(ids), p => { }, null, null));
+            Assert.Equal(ids, read.Select(response => response.DataId));
+            Assert.Equal(new object[] { 12.5f, 2f, null }, read.Select(response => response.DataValue?.Value));
+            Assert.Equal((QualityIndicator.Bad, DataAccessError.NoDataAvailable), (read[2].Quality.Indicator, read[2].ErrorInfo.Error));
+        }
+
+        [Fact]
+        public void SingleDeviceWriteChangesTheDeviceAndAnswersWhenItCannotLock()
+        {
+            var dtm = new Dtm();
+            dtm.Connect();
+            DataInfo deviceData = dtm.Bo.EndGetDeviceDataInfo(dtm.Bo.BeginGetDeviceDataInfo(p => { }, null, null));
+            Func<float, ResponseInfo> write = value => dtm.Bo.EndSingleDeviceWrite(dtm.Bo.BeginSingleDeviceWrite(Dtm.Write(Dtm.IdOf(deviceData, Damping), new FloatValue(value)), p => { }, null, null)).Single();
+            Assert.Equal(QualityIndicator.Good, write(7).Quality.Indicator);
             Assert.Equal(7f, dtm.Device.Values[Damping].Value);
+
+            LockElsewhere(dtm, "DeviceParameters");
+            Assert.Equal(QualityIndicator.Bad, write(8).Quality.Indicator);
+            Assert.Equal(7f, dtm.Device.Values[Damping].Value);
+        }
+
+        /// <summary>Another client of the FDI runtime holds the lock on a node.</summary>
+        private static void LockElsewhere(Dtm dtm, string nodePath)
+        {
+            var bo = (DeviceDtmBOModel)dtm.Bo;
+            bo.FdiService.EndInitLock(bo.FdiService.BeginInitLock(bo.PackageInfo.InstanceInfo.InstanceId, new NodeSpecifier(nodePath, false), "test", null, null));
         }
 
         [Fact]
@@ -106,6 +139,17 @@ namespace MelnoTor.Tests
             Assert.Equal(9f, read[0].DataValue.Value);
             Assert.Equal(DataAccessError.InvalidDataId, read[1].ErrorInfo.Error);
             Assert.Equal(2f, dtm.Device.Values[Damping].Value);
+
+            LockElsewhere(dtm, "InstanceParameters");
+            ResponseInfo locked = write(new FloatValue(8));
+            Assert.Equal((QualityIndicator.Bad, DataAccessError.InvalidItemId), (locked.Quality.Indicator, locked.ErrorInfo.Error));
+        }
+
+        [Fact]
+        public void HexStringsBecomeTheirBytes()
+        {
+            Assert.Equal(new byte[] { 0x0A, 0x1B }, JobReadInstanceParameters.ToFdtDataValue(Datatype.ByteArrayType, "0A1B").Value);
+            Assert.Equal(new byte[] { 0x01, 0x23, 0x45, 0x67, 0x89 }, JobWriteDeviceParameters.ToFdiDataValue(DataType.Binary, "0123456789").Value);
         }
 
         [Fact]
@@ -178,7 +222,8 @@ namespace MelnoTor.Tests
             var dtm = new Dtm(false);
             Guid protocol = Guid.NewGuid();
             ProcessDataItem item = dtm.Model.ProcessData.InitializeProcessDataInfo(protocol)[protocol].ProcessDataItems.Single();
-            Assert.Equal(("ao_sp_value", SignalType.Output), (item.Id, ((IOSignalInfo<Fdt.Dtm.IO.Profibus.Dpv1IOSignalInfo>)item).SignalType));
+            var signal = (IOSignalInfo<Fdt.Dtm.IO.Profibus.Dpv1IOSignalInfo>)item;
+            Assert.Equal(("ao_sp_value", SignalType.Output, IECDatatype.IEC_REAL), (item.Id, signal.SignalType, signal.IECDatatype));
         }
     }
 }

@@ -135,8 +135,7 @@ namespace MelnoTor.Tests
 
             string browseId = Id();
             Send<BrowseResponseMessage>(new BrowseRequestMessage(_InstanceId, browseId, EditContextReference.OnlineParameters, new NodeSpecifier("/device_root_menu", true)));
-            Send<VoidResponseMessage>(new CancelRequestMessage(_InstanceId, browseId));
-            Assert.ThrowsAny<Exception>(() => Send<VoidResponseMessage>(new CancelRequestMessage(_InstanceId, Id())));
+            Assert.ThrowsAny<Exception>(() => Send<VoidResponseMessage>(new CancelRequestMessage(_InstanceId, browseId)));
         }
     }
 }

@@ -43,6 +43,7 @@ namespace MelnoTor.Tests
             Assert.Equal((false, null), (equal.IsDifferent, equal.Details));
 
             other[1].Value = 3f;
+            other.Insert(0, null);
             var different = dtm.Bo.EndCompare(dtm.Bo.BeginCompare(Guid.Empty, dataSet(), other, p => { }, null, null));
             Assert.True(different.IsDifferent);
             Assert.Equal(("/ParameterSet/damping", "2", "3"), (different.Details.Single().Label, different.Details.Single().ValueInInstanceDataSet, different.Details.Single().ValueInReference));

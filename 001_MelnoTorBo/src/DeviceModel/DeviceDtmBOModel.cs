@@ -971,8 +971,8 @@ namespace MelnoTor.Bo.DeviceModel
                                 if (info != null && readResult[counter] != null && readResult[counter].Value != null)
                                 {
                                     info.DataType = readResult[counter].Value.DataType;
-                                    counter++;
                                 }
+                                counter++;
                             }
                         }
                     }
@@ -1086,6 +1086,7 @@ namespace MelnoTor.Bo.DeviceModel
             catch (Exception ex)
             {
                 _Log.Error(string.Format("JobGetParameters::ReadItems:Failed to process the Begin Read, exception occured {0}", ex.ToString()));
+                dsframe.Continue = false;
             }
             Dispatcher.PushFrame(dsframe);
 
@@ -1171,6 +1172,10 @@ namespace MelnoTor.Bo.DeviceModel
                                                     dispatcherFrame.Continue = false;
                                                 }
                                             }, null);
+                                    }
+                                    else
+                                    {
+                                        dispatcherFrame.Continue = false;
                                     }
                                 }
                                 catch (Exception ex1)

@@ -92,7 +92,7 @@ namespace MelnoTor.Bo.Jobs
 
                     _ProgressCallBack?.Invoke(new uDTM.Common.DataContracts.ProgressInfo(percentage));
 
-                    InstanceDataItem otherDataSetParameter = _DataSetToCompare.Find(D => D.Name.Equals(instanceParameter.Name));
+                    InstanceDataItem otherDataSetParameter = _DataSetToCompare.Find(D => D != null && D.Name.Equals(instanceParameter.Name));
 
                     if (otherDataSetParameter != null && !instanceParameter.Value.Equals(otherDataSetParameter.Value))
                     {

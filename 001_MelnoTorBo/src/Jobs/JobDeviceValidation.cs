@@ -50,7 +50,18 @@ namespace MelnoTor.Bo.Jobs
             {
                 _FdiClientServiceProxy.BeginValidateDeviceType(_InstanceId, (result) =>
                 {
-                    string validationMessage = _FdiClientServiceProxy.EndValidateDeviceType(result);
+                    string validationMessage;
+                    try
+                    {
+                        validationMessage = _FdiClientServiceProxy.EndValidateDeviceType(result);
+                    }
+                    catch (Exception exception)
+                    {
+                        _Logger.Exception($"JobDeviceValidation ::Execute : Exception  occured {exception.Message}", exception);
+                        ((AsyncOperation<object>)this._AsyncResult).HandleException(exception);
+                        return;
+                    }
+
                     if (!string.IsNullOrEmpty(validationMessage))
                     {
                         _Logger.Error($"DeviceValidation::Invalid Device Type code is connected. Additional Info -{validationMessage}");
@@ -62,6 +73,7 @@ namespace MelnoTor.Bo.Jobs
             catch (Exception exception)
             {
                 _Logger.Exception($"JobDeviceValidation ::Execute : Exception  occured {exception.Message}", exception);
+                ((AsyncOperation<object>)this._AsyncResult).HandleException(exception);
             }
         }
     }

@@ -95,6 +95,7 @@ namespace MelnoTor.Bo.Jobs
                 {
                     _Log.Exception("uFDIDTM::UpdateDeviceStatus:Exception occured in BeginInvokeAction", ex);
                     DeviceStatusExitLock(nodeSpecifier);
+                    _AsyncResult.Complete(deviceStatus);
                 }
 
             }, null);

@@ -160,7 +160,7 @@ namespace MelnoTor.Bo.Jobs
                     try
                     {
                         uDTMList<BrowseResult> browseResults = _FdiService.EndBrowse(result);
-                        if (browseResults != null || browseResults.Count > 0)
+                        if (browseResults != null && browseResults.Count > 0)
                         {
                             try
                             {
@@ -181,7 +181,7 @@ namespace MelnoTor.Bo.Jobs
                                         try
                                         {
                                             uDTMList<ReadResult> readResults = _FdiService.EndRead(result1);
-                                            if (readResults != null || readResults.Count > 0)
+                                            if (readResults != null && readResults.Count > 0)
                                             {
                                                 int instance = 0;
                                                 foreach (ReadSpecifier readspecifier in readspecifiers)
@@ -219,6 +219,10 @@ namespace MelnoTor.Bo.Jobs
                                 _Log.Exception(String.Format("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured"), ex);
                                 readframe.Continue = false;
                             }
+                        }
+                        else
+                        {
+                            readframe.Continue = false;
                         }
                     }
                     catch (Exception ex)

@@ -99,7 +99,7 @@ namespace MelnoTor.Bo.Jobs
             if (printDescriptors.Count() != 0)
             {
                 printDescriptor = printDescriptors.Where(package =>
-                                 Path.GetExtension(package).Equals(".xml")).FirstOrDefault();
+                                 Path.GetExtension(package).Equals(".xml", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                 if (!string.IsNullOrEmpty(printDescriptor))
                 {
                     //Deserialzie the Print Definition
@@ -247,7 +247,7 @@ namespace MelnoTor.Bo.Jobs
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Exception("uFDIDTM::Read:Failed to read the request,  ExceptionOccured => {ex.Message}", ex);
+                    _Logger.Exception($"uFDIDTM::Read:Failed to read the request,  ExceptionOccured => {ex.Message}", ex);
                     response.IsErrorResponse = true;
                     response.ResponseData = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
                     dispatcherFrame.Continue = false;
@@ -305,7 +305,7 @@ namespace MelnoTor.Bo.Jobs
                 {
                     _Logger.Exception("JobPrintParameters:ReadParameterUnit:" ,ex);                    
                 }
-            }, null);
+            }, null).AsyncWaitHandle.WaitOne();
         }
 
         private void ReadParameterEnumeration(string name, EditContextReference editContexRef, ReportParameter reportParameter, string display, bool isOnline)
@@ -361,9 +361,9 @@ namespace MelnoTor.Bo.Jobs
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Exception("JobPrintParameters:ReadParameterEnumeration: {ex.Message}", ex);
+                    _Logger.Exception($"JobPrintParameters:ReadParameterEnumeration: {ex.Message}", ex);
                 }
-            }, null);
+            }, null).AsyncWaitHandle.WaitOne();
         }
 
 
@@ -407,8 +407,9 @@ namespace MelnoTor.Bo.Jobs
                 }
                 catch (Exception ex)
                 {
+                    _Logger.Exception("JobPrintParameters:ReadParameterDecription:", ex);
                 }
-            }, null);
+            }, null).AsyncWaitHandle.WaitOne();
         }
 
         private void ReadParameterLabel(string name, EditContextReference editContexRef, ReportParameter reportParameter, bool isOnline)
@@ -451,8 +452,9 @@ namespace MelnoTor.Bo.Jobs
                 }
                 catch (Exception ex)
                 {
+                    _Logger.Exception("JobPrintParameters:ReadParameterLabel:", ex);
                 }
-            }, null);
+            }, null).AsyncWaitHandle.WaitOne();
         }
 
        private void ReadParameterRange(string name, EditContextReference editContexRef, ReportParameter reportParameter, bool isOnline)
@@ -505,8 +507,9 @@ namespace MelnoTor.Bo.Jobs
                 }
                 catch (Exception ex)
                 {
+                    _Logger.Exception("JobPrintParameters:ReadParameterRange:", ex);
                 }
-            }, null);
+            }, null).AsyncWaitHandle.WaitOne();
         }
 
     }

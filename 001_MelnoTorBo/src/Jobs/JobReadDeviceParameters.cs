@@ -46,6 +46,7 @@ namespace MelnoTor.Bo.Jobs
             {
             
             FdtList<ResponseInfo> responseInfo = new FdtList<ResponseInfo>();
+            List<string> ids = new List<string>();
             int counter = 0;
             var Requests = _ReadRequest.Count;
             uFDI.Infrastructure.Datatypes.uDTMList<ReadSpecifier> parametersToRead = new uFDI.Infrastructure.Datatypes.uDTMList<ReadSpecifier>();
@@ -71,6 +72,7 @@ namespace MelnoTor.Bo.Jobs
                     else
                     {
                         parametersToRead.Add(new ReadSpecifier(new NodeSpecifier(parameterMap.Name, true), uFDI.Infrastructure.DeviceAccess.AttributeType.ParameterImage));
+                        ids.Add(_id);
                        
                     }
                 }
@@ -92,36 +94,42 @@ namespace MelnoTor.Bo.Jobs
                     }
 
 
-                    var ParameterToRead = parameterList.ToList().FirstOrDefault();
-                    DataValue fdtData = null;
-                    ResponseInfo responseInfoSingle = new ResponseInfo();
-                    if (ParameterToRead != null && ParameterToRead.Value != null)
+                    for (int index = 0; parameterList != null && index < parameterList.Count; index++)
                     {
-                        fdtData = ToFdtDataValue(ParameterToRead.Value.DataType.GetFdtDataType(), ParameterToRead.Value.Value);
+                        var ParameterToRead = parameterList[index];
+                        DataValue fdtData = null;
+                        ResponseInfo responseInfoSingle = new ResponseInfo();
+                        if (ParameterToRead != null && ParameterToRead.Value != null)
+                        {
+                            fdtData = ToFdtDataValue(ParameterToRead.Value.DataType.GetFdtDataType(), ParameterToRead.Value.Value);
 
+                        }
+                        else
+                        {
+                            responseInfoSingle.ErrorInfo = new DataAccessErrorInfo(DataAccessError.NoDataAvailable);
+                        }
+                        responseInfoSingle.DataId = ids[index];
+                        responseInfoSingle.TimeStamp = dateTime;
+                        responseInfoSingle.Quality = new QualityInfo(QualityIndicator.ReadCommitted);
+                        responseInfoSingle.DataValue = fdtData;
+                        responseInfo.Add(responseInfoSingle);
                     }
-                    else
-                    {
-                        responseInfoSingle.ErrorInfo = new DataAccessErrorInfo(DataAccessError.NoDataAvailable);
-                    }
-                    responseInfoSingle.DataId = _id;
-                    responseInfoSingle.TimeStamp = dateTime;
-                    responseInfoSingle.Quality = new QualityInfo(QualityIndicator.ReadCommitted);
-                    responseInfoSingle.DataValue = fdtData;
-                    responseInfo.Add(responseInfoSingle);
                 }
                 catch (Exception ex)
                 {
 
                     _Log.Exception("JobReadDeviceParameters::Execute:Failed to read the parameter, exception occured",ex);
-
+                    foreach (string id in ids.Where(requested => !responseInfo.Any(response => response.DataId == requested)))
+                    {
+                        responseInfo.Add(new ResponseInfo() { DataId = id, TimeStamp = dateTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.NoDataAvailable) });
+                    }
 
                 }
 
 
                 finally
                 {
-                    counter++;
+                    counter = Requests;
                     var progress = (short)((float)counter / Requests * 100);
                     _Progress.Invoke(new uDTM.Common.DataContracts.ProgressInfo(progress));
 
@@ -203,13 +211,13 @@ namespace MelnoTor.Bo.Jobs
                     return new StringValue(value.ToString());
                 case Datatype.ByteArrayType:
                     string byteString = value.ToString();
-                    byte[] byteArray = new byte[byteString.Length];
+                    byte[] byteArray = new byte[(byteString.Length + 1) / 2];
                     long hex_int;
                     if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hex_int))
                         return data;
                     byte[] hexBytes = BitConverter.GetBytes(hex_int);
                     Array.Reverse(hexBytes);
-                    Array.Copy(hexBytes, 0, byteArray, 0, byteArray.Length);
+                    Array.Copy(hexBytes, hexBytes.Length - byteArray.Length, byteArray, 0, byteArray.Length);
                     return new BinaryByteArrayValue(byteArray);
 
                 default:

@@ -91,7 +91,7 @@ namespace MelnoTor.Bo.Jobs
                                 {
                                     _Log.Error($"JobReadInstanceParameters::Execute:read the parameter => {parameterMap.Name}, result value is null");
                                 }
-                               
+                                responseInfo.Add(new ResponseInfo() { DataId = id, TimeStamp = dateTime, Quality = new QualityInfo(QualityIndicator.Good), ErrorInfo = new DataAccessErrorInfo(DataAccessError.NoDataAvailable) });
                                 continue;
                             }
 
@@ -110,6 +110,7 @@ namespace MelnoTor.Bo.Jobs
                         {
 
                             _Log.Exception("JobReadDeviceParameters::Execute:Failed to read the parameter, exception occured", ex);
+                            responseInfo.Add(new ResponseInfo() { DataId = id, TimeStamp = dateTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.NoDataAvailable) });
                             continue;
                         }
                         finally
@@ -223,13 +224,13 @@ namespace MelnoTor.Bo.Jobs
                     return new StringValue(value.ToString());
                 case Datatype.ByteArrayType:
                     string byteString = value.ToString();
-                    byte[] byteArray = new byte[byteString.Length];
+                    byte[] byteArray = new byte[(byteString.Length + 1) / 2];
                     long hex_int;
                     if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hex_int))
                         return data;
                     byte[] hexBytes = BitConverter.GetBytes(hex_int);
                     Array.Reverse(hexBytes);
-                    Array.Copy(hexBytes, 0, byteArray, 0, byteArray.Length);
+                    Array.Copy(hexBytes, hexBytes.Length - byteArray.Length, byteArray, 0, byteArray.Length);
                     return new BinaryByteArrayValue(byteArray);
                     
                 default:

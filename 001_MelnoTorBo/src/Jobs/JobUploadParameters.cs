@@ -79,7 +79,7 @@ namespace MelnoTor.Bo.Jobs
                     }
                     catch (Exception ex)
                     {
-                        _Log.Exception("JobUploadParameters:: Execute: Failed to upload result {e.Message}",ex);
+                        _Log.Exception($"JobUploadParameters:: Execute: Failed to upload result {ex.Message}",ex);
                         (_AsyncResult as AsyncOperation<Object>).Complete(false);
                     }
 
@@ -87,7 +87,7 @@ namespace MelnoTor.Bo.Jobs
             }
             catch (Exception ex)
             {
-                _Log.Exception("JobUploadParameters:: Execute: Failed to upload result {e.Message}", ex);
+                _Log.Exception($"JobUploadParameters:: Execute: Failed to upload result {ex.Message}", ex);
                 (_AsyncResult as AsyncOperation<Object>).Complete(false);
             }
         }
@@ -165,14 +165,14 @@ namespace MelnoTor.Bo.Jobs
             }
             catch (AsyncOperationCancelledException ex)
             {
-                _Log.Exception("JobUploadParameters:: Execute: Exception occured {ex.Message}", ex);
+                _Log.Exception($"JobUploadParameters:: Execute: Exception occured {ex.Message}", ex);
                 FailedParameterList(ex.Message);
                 _FdiServiceClient.Cancel(_InstanceId, _UploadOperation);
                 sendResponse(DialogResponse.ABORT);
             }
             catch (Exception ex)
             {
-                _Log.Exception("JobUploadParameters:: Execute: Exception occured {ex.Message}", ex);
+                _Log.Exception($"JobUploadParameters:: Execute: Exception occured {ex.Message}", ex);
                 FailedParameterList(ex.Message);
                 sendResponse(DialogResponse.ABORT);
             }

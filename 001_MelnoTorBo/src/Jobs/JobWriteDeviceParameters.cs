@@ -91,6 +91,7 @@ namespace MelnoTor.Bo.Jobs
                         catch (Exception _Exception)
                         {
                             _Log.Exception("JobWriteDeviceParameters::Execute:Failed to write the parameter, exception occured", _Exception);
+                            _responseInfoList.Add(new ResponseInfo() { DataId = _dataId, TimeStamp = _currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
                         }
                         finally
                         {
@@ -186,13 +187,13 @@ namespace MelnoTor.Bo.Jobs
                     break;
                 case DataType.Binary:
                     string hexNumValue = value.ToString();
-                    byte[] hexValue = new byte[hexNumValue.Length];
+                    byte[] hexValue = new byte[(hexNumValue.Length + 1) / 2];
                     Int64 val;
                     if (Int64.TryParse(hexNumValue, System.Globalization.NumberStyles.HexNumber, null, out val))
                     {
                         byte[] inArray = BitConverter.GetBytes(val);
                         Array.Reverse(inArray);
-                        Array.Copy(inArray, 0, hexValue, 0, hexValue.Length);
+                        Array.Copy(inArray, inArray.Length - hexValue.Length, hexValue, 0, hexValue.Length);
                         dataValue = new BinaryValue(hexValue);
                     }
                     break;
