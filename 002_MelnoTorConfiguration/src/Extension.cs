@@ -32,9 +32,9 @@ namespace MelnoTor.Configuration
                 case ClassificationId.ActuatorElectricMotorOperated:
                 case ClassificationId.ActuatorHydraulic:
                 case ClassificationId.ActuatorPneumatic:
-                    return DeviceClassification.ClassificationId.ActuatorOther;
                 case ClassificationId.ActuatorLinear:
                 case ClassificationId.ActuatorRotary:
+                    return DeviceClassification.ClassificationId.ActuatorOther;
                 case ClassificationId.BusBridge:
                 case ClassificationId.Coupler:
                 case ClassificationId.Gateway:
