@@ -271,7 +271,12 @@ action NODE | action-response | cancel INVOKEID";
                     Run(new[] { "events" });
                     break;
                 case "action-response":
-                    var request = Component.Events.OfType<ActionRequestMessage>().Last().Arguments;
+                    BuiltinArgs request;
+                    lock (Component.Events)
+                    {
+                        request = Component.Events.OfType<ActionRequestMessage>().Last().Arguments;
+                    }
+
                     Send(new SendActionResponseRequestMessage(_InstanceId, invokeId, request.TransactionId, new ActionResponseInfo { Accepted = true }));
                     break;
                 case "cancel":
