@@ -107,7 +107,7 @@ namespace MelnoTor.Ui
                 {
                     _UiDmsHandler = new UiDmsHandler(_GuiComponent, _Log);
                 }
-                AddDeviceRootMenuList(_PackageInfo.InstanceInfo.EntryPoints, menu);
+                AddDeviceRootMenuList(_PackageInfo == null ? null : _PackageInfo.InstanceInfo == null ? null : _PackageInfo.InstanceInfo.EntryPoints, menu);
                 _DeviceUiHost = new DeviceUiHost(_UiDmsHandler, _PackageInfo, menu == MenuGroup.Offline.ToString() ? _OfflineRootMenus : _OnlineRootMenus, _GuiComponent, _Log);
 
                 //HARTIIT-697: for disabling the HART commumication buttons
@@ -150,6 +150,12 @@ namespace MelnoTor.Ui
                 {
                     (_DeviceUiHost.DataContext as uFdiDtm.DeviceUI.ViewModel.DeviceUiHostViewModelBase).IsNotObserverMode = false;
                 }
+                else
+                {
+                    //Unlocked: write controls as the user's level allows them
+                    Fdt.UserInfo UserInfo = _GuiComponent.GetUserInfo();
+                    (_DeviceUiHost.DataContext as uFdiDtm.DeviceUI.ViewModel.DeviceUiHostViewModelBase).IsNotObserverMode = !(UserInfo != null && (UserInfo.Level.ToString().Equals("Observer") || UserInfo.Level.ToString().ToLower().Equals("operator")));
+                }
             }
         }
 
@@ -160,6 +166,8 @@ namespace MelnoTor.Ui
         private void AddDeviceRootMenuList(IEnumerable<EntryPoint> rootMenulist, string menu)
         {
             _Log.Info("UIDeviceModel (+) AddDeviceRootMenuList");
+            _OnlineRootMenus = new List<EntryPoint>();
+            _OfflineRootMenus = new List<EntryPoint>();
             try
             {
                 if (rootMenulist == null)
@@ -217,7 +225,7 @@ namespace MelnoTor.Ui
             }
             catch (Exception ex)
             {
-                _Log.Exception("UIDeviceModel :: AddDeviceRootMenuList: Exception Occured {e.Message}", ex);
+                _Log.Exception($"UIDeviceModel :: AddDeviceRootMenuList: Exception Occured {ex.Message}", ex);
                 _Log.Error(ex.Message);
             }
 
@@ -269,11 +277,11 @@ namespace MelnoTor.Ui
             Boolean outStatus = false;
             try
             {
-                outStatus = true;
                 _DeviceUiHost.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     _DeviceUiHost.IsEnabled = value;
                 }));
+                outStatus = true;
 
 
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
 using uFDI.Infrastructure;
 using uFDI.Infrastructure.Datatypes;
 using uFDI.Infrastructure.DeviceAccess;
@@ -24,6 +25,7 @@ using uFdiDtm = uFdiDtm;
     public class UiDmsHandler : uFdiDtm.DeviceUI.IUiDmsHandler, IDisposable
     {
         protected Dictionary<string, IAsyncResult> _InvokeIdMap = null;
+        private readonly object _InvokeIdMapLock = new object();
 
         IUserInterfaceFunctionComponent _GuiComponent = null;
         private ILogger _Log = null;
@@ -89,6 +91,7 @@ using uFdiDtm = uFdiDtm;
                                         object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginBrowse");
+            IAsyncResult asyncResult = null;
             Func<uDTMList<BrowseResult>> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -105,7 +108,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -115,14 +118,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndBrowse:UiMessage return null response");
                     return null;
                 }
-
-
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.BrowseResponseMessage))
                 {
@@ -132,7 +134,11 @@ using uFdiDtm = uFdiDtm;
                 _Log.Info("UiDmsHandler (-) BeginBrowse");
                 return (responseMessages.First() as uFdiDtm2.BrowseResponseMessage).BrowseResults;
             };
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uDTMList<BrowseResult> EndBrowse(IAsyncResult asyncResult)
@@ -140,7 +146,7 @@ using uFdiDtm = uFdiDtm;
             _Log.Info("UiDmsHandler (+) EndBrowse");
 
             Func<uFDI.Infrastructure.Datatypes.uDTMList<BrowseResult>> func =
-                asyncResult.AsyncState as Func<uDTMList<BrowseResult>>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uDTMList<BrowseResult>>;
 
             if (func == null)
             {
@@ -157,6 +163,7 @@ using uFdiDtm = uFdiDtm;
                                                 object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCreateSubscription");
+            IAsyncResult asyncResult = null;
             Func<uFdiDtm2Data.SubscriptionData> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -173,7 +180,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -183,14 +190,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndCreateSubscription:UiMessage return null response");
                     return null;
                 }
-
-
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.FirstOrDefault() is uFdiDtm2.CreateSubscriptionResponseMessage))
                 {
@@ -201,13 +207,17 @@ using uFdiDtm = uFdiDtm;
                 return (responseMessages.FirstOrDefault() as uFdiDtm2.CreateSubscriptionResponseMessage).SubscriptionData;
             };
             _Log.Info("UiDmsHandler (-) BeginCreateSubscription");
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uFdiDtm2Data.SubscriptionData EndCreateSubscription(IAsyncResult asyncResult)
         {
             Func<uFdiDtm2Data.SubscriptionData> func =
-                asyncResult.AsyncState as Func<uFdiDtm2Data.SubscriptionData>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtm2Data.SubscriptionData>;
 
             if (func == null)
             {
@@ -224,6 +234,7 @@ using uFdiDtm = uFdiDtm;
         {
             _Log.Info("UiDmsHandler (+) BeginDeleteSubscription");
 
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -241,7 +252,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -251,19 +262,23 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginDeleteSubscription");
             };
 
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
 
         }
 
         public void EndDeleteSubscription(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndDeleteSubscription");
-            Action func = asyncResult.AsyncState as Action;
+            Action func = (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -283,6 +298,7 @@ using uFdiDtm = uFdiDtm;
         {
 
             _Log.Info("UiDmsHandler (+) BeginSubscribe");
+            IAsyncResult asyncResult = null;
             Func<uFDI.Infrastructure.Datatypes.uDTMList<SubscribeResult>> func = () =>
                 {
                     string strInvokeId = Guid.NewGuid().ToString();
@@ -299,13 +315,13 @@ using uFdiDtm = uFdiDtm;
                         return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                     });
 
-                    _InvokeIdMap.Add(strInvokeId, asyncOperation);
-
                     if (asyncOperation == null)
                         {
                             _Log.Info("UiDmsHandler::BeginSubscribe: Async operation is null ");
                             return null;
                         }          
+
+                    Register(strInvokeId, asyncResult);
 
                     // Execute function synhrone. 
                     asyncOperation.AsyncWaitHandle.WaitOne();
@@ -315,13 +331,13 @@ using uFdiDtm = uFdiDtm;
                         return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                     });
 
+                    Unregister(asyncResult);
+
                     if (responseMessages == null || responseMessages.Count == 0)
                     {
                         _Log.Error("UiDmsHandler::BeginSubscribe:Component return null response");
                         return null;
                     }
-
-                    Unregister(asyncOperation);
 
                     if (!(responseMessages.FirstOrDefault() is uFdiDtm2.SubscribeResponseMessage))
                     {
@@ -333,7 +349,11 @@ using uFdiDtm = uFdiDtm;
                     _Log.Info("UiDmsHandler (-) BeginSubscribe");
                     return (responseMessages.FirstOrDefault() as uFdiDtm2.SubscribeResponseMessage).SubscribeResults;
                 };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uFDI.Infrastructure.Datatypes.uDTMList<SubscribeResult> EndSubscribe(IAsyncResult asyncResult)
@@ -341,7 +361,7 @@ using uFdiDtm = uFdiDtm;
 
             _Log.Info("UiDmsHandler (+) EndSubscribe");
             Func<uFDI.Infrastructure.Datatypes.uDTMList<SubscribeResult>> func =
-                asyncResult.AsyncState as Func<uDTMList<SubscribeResult>>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uDTMList<SubscribeResult>>;
             if (func == null)
             {
                 _Log.Info("UiDmsHandler::EndSubscribe: Async operation is null ");
@@ -384,7 +404,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asynResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -394,13 +414,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asynResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndUnsubscribe:UiMessage return null response");
                     return;
                 }
-
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.UnsubscribeResponseMessage))
                 {
@@ -437,6 +457,7 @@ using uFdiDtm = uFdiDtm;
                                         object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginRead");
+            IAsyncResult asyncResult = null;
             Func<uFDI.Infrastructure.Datatypes.uDTMList<ReadResult>> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -460,21 +481,20 @@ using uFdiDtm = uFdiDtm;
                         return null;
                     }
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 FdtList<DtmResponseMessage> responseMessages = InvokeFunc<FdtList<DtmResponseMessage>>(() =>
                 {
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndRead:UiMessage return null response");
                     return null;
                 }
-
-
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.ReadResponseMessage))
                 {
@@ -484,14 +504,18 @@ using uFdiDtm = uFdiDtm;
                 _Log.Info("UiDmsHandler (-) BeginRead");
                 return (responseMessages.First() as uFdiDtm2.ReadResponseMessage).ReadResults;
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uDTMList<ReadResult> EndRead(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndRead");
             Func<uDTMList<ReadResult>> func =
-                asyncResult.AsyncState as Func<uDTMList<ReadResult>>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uDTMList<ReadResult>>;
 
             if (func == null)
             {
@@ -509,6 +533,7 @@ using uFdiDtm = uFdiDtm;
                                         object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginWrite");
+            IAsyncResult asyncResult = null;
             Func<uFDI.Infrastructure.Datatypes.uDTMList<WriteResult>> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -525,7 +550,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -535,12 +560,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndWrite:UiMessage return null response");
                     return null;
                 }
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.WriteResponseMessage))
                 {
@@ -551,14 +577,18 @@ using uFdiDtm = uFdiDtm;
                 _Log.Info("UiDmsHandler (-) BeginWrite");
                 return (responseMessages.First() as uFdiDtm2.WriteResponseMessage).WriteResults;
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uDTMList<WriteResult> EndWrite(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndWrite");
             Func<uDTMList<WriteResult>> func =
-                asyncResult.AsyncState as Func<uDTMList<WriteResult>>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uDTMList<WriteResult>>;
 
             if (func == null)
             {
@@ -574,6 +604,7 @@ using uFdiDtm = uFdiDtm;
                                             object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginInitLock");
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -589,7 +620,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -599,17 +630,21 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginInitLock");
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
         public void EndInitLock(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndInitLock");
             Action func =
-                asyncResult.AsyncState as Action;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -625,6 +660,7 @@ using uFdiDtm = uFdiDtm;
                                             object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginExitLock");
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -639,7 +675,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -649,17 +685,21 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginExitLock");
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
         public void EndExitLock(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndExitLock");
             Action func =
-                asyncResult.AsyncState as Action;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -675,6 +715,7 @@ using uFdiDtm = uFdiDtm;
                                                     object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginInitDirectAccess");
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -689,7 +730,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -699,17 +740,21 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginInitDirectAccess");
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
         public void EndInitDirectAccess(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndInitDirectAccess");
             Action func =
-                asyncResult.AsyncState as Action;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -724,6 +769,7 @@ using uFdiDtm = uFdiDtm;
                                             AsyncCallback callback,
                                             object asyncState)
         {
+            IAsyncResult asyncResult = null;
             Func<string> func = () =>
             {
                 _Log.Info("UiDmsHandler (+) BeginTransfer");
@@ -739,7 +785,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -749,14 +795,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndTransfer:UiMessage return null response");
                     return null;
                 }
-
-
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.TransferResponseMessage))
                 {
@@ -766,14 +811,18 @@ using uFdiDtm = uFdiDtm;
                 _Log.Info("UiDmsHandler (-) BeginTransfer");
                 return (responseMessages.First() as uFdiDtm2.TransferResponseMessage).Result;
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
 
         public string EndTransfer(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndTransfer");
             Func<string> func =
-                asyncResult.AsyncState as Func<string>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<string>;
             if (func == null)
             {
                 return (null);
@@ -788,6 +837,7 @@ using uFdiDtm = uFdiDtm;
                                                     object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginExitDirectAccess");
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -802,7 +852,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -812,17 +862,21 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginExitDirectAccess");
             };
-            return func.BeginInvoke(callback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(callback, asyncState);
+            }
+            return asyncResult;
         }
         public void EndExitDirectAccess(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndExitDirectAccess");
             Action func =
-                asyncResult.AsyncState as Action;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -837,6 +891,7 @@ using uFdiDtm = uFdiDtm;
                                                 object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCreateEditContext");
+            IAsyncResult asyncResult = null;
             Func<uFdiDtm2Data.EditContextReference> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -851,7 +906,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -861,12 +916,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::BeginCreateEditContext:UiMessage return null response");
                     return null;
                 }
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.CreateEditContextResponseMessage))
                 {
@@ -877,14 +933,18 @@ using uFdiDtm = uFdiDtm;
                 _Log.Info("UiDmsHandler (-) BeginCreateEditContext");
                 return (responseMessages.First() as uFdiDtm2.CreateEditContextResponseMessage).EditContextReference;
             };
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uFdiDtm2Data.EditContextReference EndCreateEditContext(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndCreateEditContext");
             Func<uFdiDtm2Data.EditContextReference> func =
-                asyncResult.AsyncState as Func<uFdiDtm2Data.EditContextReference>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtm2Data.EditContextReference>;
 
             if (func == null)
             {
@@ -900,6 +960,7 @@ using uFdiDtm = uFdiDtm;
                                                    object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCloseEditContext");
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -914,7 +975,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -924,17 +985,21 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginCloseEditContext");
             };
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
         public void EndCloseEditContext(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndCloseEditContext");
             Action func =
-                asyncResult.AsyncState as Action;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -951,6 +1016,7 @@ using uFdiDtm = uFdiDtm;
                                                     object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCommitEditContext");
+            IAsyncResult asyncResult = null;
             Func<uFdiDtm2Data.CommitResult> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -966,7 +1032,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -976,12 +1042,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndCommitEditContext:UiMessage return null response");
                     return null;
                 }
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.CommitEditContextResponseMessage))
                 {
@@ -992,14 +1059,18 @@ using uFdiDtm = uFdiDtm;
                 _Log.Info("UiDmsHandler (-) BeginCommitEditContext");
                 return (responseMessages.First() as uFdiDtm2.CommitEditContextResponseMessage).CommitResult;
             };
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
 
         public uFdiDtm2Data.CommitResult EndCommitEditContext(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndCommitEditContext");
             Func<uFdiDtm2Data.CommitResult> func =
-                asyncResult.AsyncState as Func<uFdiDtm2Data.CommitResult>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtm2Data.CommitResult>;
 
             if (func == null)
             {
@@ -1018,6 +1089,7 @@ using uFdiDtm = uFdiDtm;
         {
             _Log.Info("UiDmsHandler (+) BeginInvokeAction");
 
+            IAsyncResult asyncResult = null;
             Func<DataValue> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
@@ -1034,7 +1106,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -1044,12 +1116,13 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
+                Unregister(asyncResult);
+
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
                     _Log.Error("UiDmsHandler::EndInvokeAction:UiMessage return null response");
                     return null;
                 }
-                Unregister(asyncOperation);
 
                 if (!(responseMessages.First() is uFdiDtm2.InvokeActionResponseMessage))
                 {
@@ -1060,14 +1133,18 @@ using uFdiDtm = uFdiDtm;
                 return (responseMessages.First() as uFdiDtm2.InvokeActionResponseMessage).DataValue;
             };
 
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
 
         public DataValue EndInvokeAction(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndInvokeAction");
             Func<DataValue> func =
-                asyncResult.AsyncState as Func<DataValue>;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<DataValue>;
 
             if (func == null)
             {
@@ -1083,6 +1160,7 @@ using uFdiDtm = uFdiDtm;
                                                 object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginSendActionResponse");
+            IAsyncResult asyncResult = null;
             Action func = () =>
             {
 
@@ -1100,7 +1178,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                _InvokeIdMap.Add(strInvokeId, asyncOperation);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -1110,18 +1188,22 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asyncOperation);
+                Unregister(asyncResult);
 
                 _Log.Info("UiDmsHandler (-) BeginSendActionResponse");
             };
 
-            return func.BeginInvoke(asyncCallback, func);
+            lock (_InvokeIdMapLock)
+            {
+                asyncResult = func.BeginInvoke(asyncCallback, asyncState);
+            }
+            return asyncResult;
         }
         public void EndSendActionResponse(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndSendActionResponse");
             Action func =
-                asyncResult.AsyncState as Action;
+                (asyncResult as AsyncResult)?.AsyncDelegate as Action;
 
             if (func == null)
             {
@@ -1154,7 +1236,7 @@ using uFdiDtm = uFdiDtm;
                 return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
             });
 
-            _InvokeIdMap.Add(strInvokeId, asyncOperation);
+            Register(strInvokeId, asyncOperation);
             _Log.Info("UiDmsHandler (-) BeginGetUipPackageStream");
             return asyncOperation;
         }
@@ -1166,12 +1248,13 @@ using uFdiDtm = uFdiDtm;
                 return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncResult);
             });
 
+            Unregister(asyncResult);
+
             if (responseMessages == null || responseMessages.Count == 0)
             {
                 _Log.Error("UiDmsHandler::EndGetUipPackageStream:UiMessage return null response");
                 return null;
             }
-            Unregister(asyncResult);
 
             if (!(responseMessages.First() is uFdiDtm2.GetUipStreamResponseMessage))
             {
@@ -1251,20 +1334,37 @@ using uFdiDtm = uFdiDtm;
                     return true;
                 });
         }
+        /// <summary>
+        /// Maps the invoke id to the handle its Begin method returns, which Cancel is given; a Begin method
+        /// that runs a delegate holds the lock until the delegate's handle is assigned.
+        /// </summary>
+        private void Register(string invokeId, IAsyncResult asyncResult)
+        {
+            lock (_InvokeIdMapLock)
+            {
+                _InvokeIdMap.Add(invokeId, asyncResult);
+            }
+        }
         private void Unregister(IAsyncResult asyncResult)
         {
-            if (_InvokeIdMap != null)
+            lock (_InvokeIdMapLock)
             {
-                _InvokeIdMap.Remove(_InvokeIdMap.ToList().Where((a) => a.Value == asyncResult).FirstOrDefault().Key);
+                if (_InvokeIdMap != null)
+                {
+                    _InvokeIdMap.Remove(_InvokeIdMap.ToList().Where((a) => a.Value == asyncResult).FirstOrDefault().Key);
+                }
             }
         }
         private string GetInvokeId(IAsyncResult asyncResult)
         {
-            if (_InvokeIdMap == null)
-                return string.Empty;
-            if (_InvokeIdMap.ToList().Where((a) => a.Value == asyncResult).Count() == 0)
-                return string.Empty;
-            return _InvokeIdMap.ToList().Where((a) => a.Value == asyncResult).FirstOrDefault().Key;
+            lock (_InvokeIdMapLock)
+            {
+                if (_InvokeIdMap == null)
+                    return string.Empty;
+                if (_InvokeIdMap.ToList().Where((a) => a.Value == asyncResult).Count() == 0)
+                    return string.Empty;
+                return _InvokeIdMap.ToList().Where((a) => a.Value == asyncResult).FirstOrDefault().Key;
+            }
         }
         #endregion
 
@@ -1282,10 +1382,13 @@ using uFdiDtm = uFdiDtm;
                     _GuiComponent.DtmUiMessaging.DtmSpecificEventOccured -= OnDtmUiSpecificEventOccured;
                     _GuiComponent = null;
                 }
-                if (_InvokeIdMap != null)
+                lock (_InvokeIdMapLock)
                 {
-                    _InvokeIdMap.Clear();
-                    _InvokeIdMap = null;
+                    if (_InvokeIdMap != null)
+                    {
+                        _InvokeIdMap.Clear();
+                        _InvokeIdMap = null;
+                    }
                 }
                 _Log = null;
             }

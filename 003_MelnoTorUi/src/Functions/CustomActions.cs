@@ -135,6 +135,7 @@ namespace MelnoTor.Ui.Functions
         /// <param name="actionId">actionId</param>
         public void InvokeApplicationSpecificAction(int actionId)
         {
+            EditContext activeEditContext = this._ActiveEditContext;
             switch (actionId)
             {
                 case (int)CustomActionType.ApplyChanges:
@@ -150,7 +151,7 @@ namespace MelnoTor.Ui.Functions
                         {
                             try
                             {
-                                _ActiveEditContext.EndCommit(AsyncResult);
+                                activeEditContext.EndCommit(AsyncResult);
                             }
                             catch (Exception ex)
                             {
@@ -158,7 +159,7 @@ namespace MelnoTor.Ui.Functions
                             }
                             finally
                             {
-                                this._ActiveEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                                activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
                             }
                         }, null);
                     }
@@ -182,7 +183,7 @@ namespace MelnoTor.Ui.Functions
                         {
                             try
                             {
-                                _ActiveEditContext.EndRevert(AsyncResult);
+                                activeEditContext.EndRevert(AsyncResult);
                             }
                             catch (Exception ex)
                             {
@@ -190,7 +191,7 @@ namespace MelnoTor.Ui.Functions
                             }
                             finally
                             {
-                                this._ActiveEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                                activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
                             }
                         }, null);
                     }
@@ -202,7 +203,7 @@ namespace MelnoTor.Ui.Functions
                     break;
 
                 case (int)CustomActionType.Close:
-                    if (this._ActiveEditContext.DeviceUiHostViewModel.IsActionInProgress)
+                    if (this._ActiveEditContext != null && this._ActiveEditContext.DeviceUiHostViewModel.IsActionInProgress)
                     {
                         string DeviceName = string.Empty;
                         var typeInfo = this._GuiComponent.GetDtmTypeInfo();

@@ -184,16 +184,16 @@ namespace MelnoTor.Ui.ViewModel
 
             _PackagePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ZENTARIA LLC\ZENTARIA Advant DTM\Package\");
 
-            if (File.Exists(_PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Device.ico"))
+            if (packageInfo != null && packageInfo.CatalogItem != null && File.Exists(_PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Device.ico"))
             {
                 IdentificationHeader.DeviceIcon = _PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Device.ico";
             }
 
-            if (File.Exists(_PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Manufacturer.png"))
+            if (packageInfo != null && packageInfo.CatalogItem != null && File.Exists(_PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Manufacturer.png"))
             {
                 IdentificationHeader.ManufactureIcon = _PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Manufacturer.png";
             }
-            else if (File.Exists(_PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Manufacturer.jpg"))
+            else if (packageInfo != null && packageInfo.CatalogItem != null && File.Exists(_PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Manufacturer.jpg"))
             {
                 IdentificationHeader.ManufactureIcon = _PackagePath + packageInfo.CatalogItem.PackageId + @"\Resources\Manufacturer.jpg";
             }
