@@ -46,7 +46,7 @@ namespace MelnoTor.Bo
                 Index = 9,
                 Slot = 1
             };
-            IOSignalInfo<Dpv1IOSignalInfo> tempParameter = new IOSignalInfo<Dpv1IOSignalInfo>
+            IOSignalInfo<Dpv1IOSignalInfo> ioSignalInfo = new IOSignalInfo<Dpv1IOSignalInfo>
             {
                 ProtocolSpecificInfo = profibusDpv1IoSignalInfo,
                 Id = "ao_sp_value",
@@ -59,7 +59,7 @@ namespace MelnoTor.Bo
                 IsSafety = false
             };
 
-            processDataInfo.ProcessDataItems.Add(tempParameter);
+            processDataInfo.ProcessDataItems.Add(ioSignalInfo);
             processDataList.Add(protocolId, processDataInfo);
             return processDataList;
         }

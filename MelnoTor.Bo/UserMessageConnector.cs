@@ -146,7 +146,7 @@ namespace MelnoTor.Bo
             _LoopWarningVariables = new uDTMList<BrowseResult>();            
             _ModifiedVariables = new uDTMList<WriteSpecifier>();
 
-            _Resources = GetResourceManger(Thread.CurrentThread.CurrentUICulture);
+            _Resources = GetResourceManager(Thread.CurrentThread.CurrentUICulture);
 
             GetLoopWarningVariables();
         }
@@ -1173,19 +1173,19 @@ namespace MelnoTor.Bo
         /// Converts the failed parameter string to stringformat
         /// </summary>
         /// <param name="failedParameters">The failed parameters.</param>
-        /// <returns>strig containg erroe message</returns>
+        /// <returns>string containing the error message</returns>
         private String ToFailedParameterString(IEnumerable<FailedParameter> failedParameters)
         {
-            string failedParametert = string.Empty;
-            string commitParamtes = string.Empty;
+            string rangeCheckFailedParameters = string.Empty;
+            string commitMessage = string.Empty;
             
-            commitParamtes += string.Format(_Resources.GetString("Res_FailedparameterMessage"), "\n", "\n");
+            commitMessage += string.Format(_Resources.GetString("Res_FailedparameterMessage"), "\n", "\n");
             
             foreach (FailedParameter failedParameter in failedParameters)
             {
                 if ((int)failedParameter.StatusCode == RangeCheckFailedStatusCode)
                 {
-                    failedParametert += $"{failedParameter.Label} ({failedParameter.Name})\n";
+                    rangeCheckFailedParameters += $"{failedParameter.Label} ({failedParameter.Name})\n";
                 }
                 else
                 {
@@ -1194,8 +1194,8 @@ namespace MelnoTor.Bo
 
                     if (failedParameter.ErrorMessage.Contains("Failed to write parameter"))
                     {
-                        commitParamtes = string.Empty;
-                        commitParamtes += $"{failedParameter.ErrorMessage}\n";
+                        commitMessage = string.Empty;
+                        commitMessage += $"{failedParameter.ErrorMessage}\n";
                     }
                     else if (failedParameter.ErrorMessage.Contains("HART command"))
                     {
@@ -1203,27 +1203,27 @@ namespace MelnoTor.Bo
                         if (errorMessages != null && errorMessages.Any())
                         {
                             var errorMessage = errorMessages[errorMessages.Length - 1];
-                            commitParamtes += $"{failedParameter.Label} : {errorMessage}\n";
+                            commitMessage += $"{failedParameter.Label} : {errorMessage}\n";
                         }
                     }
                     else
                     {
-                        commitParamtes = string.Empty;
-                        commitParamtes += $"\n{failedParameter.Label} ({failedParameter.Name}) {failedParameter.StatusCode.ToString()}: {failedParameter.ErrorMessage}\n";
+                        commitMessage = string.Empty;
+                        commitMessage += $"\n{failedParameter.Label} ({failedParameter.Name}) {failedParameter.StatusCode.ToString()}: {failedParameter.ErrorMessage}\n";
                     }
                 }
                 
 
             }
             string msg = string.Empty;
-            if (commitParamtes != string.Empty)
+            if (commitMessage != string.Empty)
             {
-                msg += commitParamtes;
+                msg += commitMessage;
             }
-            if (failedParametert != string.Empty)
+            if (rangeCheckFailedParameters != string.Empty)
             {
                 msg += "\nWrite for some parameters are failed or aborted:\n\n";
-                msg += failedParametert;
+                msg += rangeCheckFailedParameters;
             }
             return msg;
         }
@@ -1284,7 +1284,7 @@ namespace MelnoTor.Bo
         /// Gets the Resource Manager
         /// </summary>
         /// <param name="culture">The culture.</param>
-        private ResourceManager GetResourceManger(CultureInfo culture)
+        private ResourceManager GetResourceManager(CultureInfo culture)
         {
             if (culture.Name == "en-US")
             {
@@ -1329,10 +1329,10 @@ namespace MelnoTor.Bo
         /// <summary>
         /// Releases unmanaged and - optionally - managed resources
         /// </summary>
-        /// <param name="isDisposable">True to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
-        protected override void Dispose(bool isDisposable)
+        /// <param name="disposing">True to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposable == true)
+            if (disposing)
             {
                 #region Disposable managed resources
 
@@ -1361,7 +1361,7 @@ namespace MelnoTor.Bo
                 _DtmComponent = null;
             }
 
-            base.Dispose(isDisposable);
+            base.Dispose(disposing);
         }
 
         #endregion

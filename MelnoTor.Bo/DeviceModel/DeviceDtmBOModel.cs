@@ -1115,14 +1115,14 @@ namespace MelnoTor.Bo.DeviceModel
                     {
                         try
                         {
-                            IEnumerable<FdiParameter> parametersCollecton = _FdiService.EndGetParameters(result);
-                            if (parametersCollecton != null || parametersCollecton.ToList().Count > 0)
+                            IEnumerable<FdiParameter> parametersCollection = _FdiService.EndGetParameters(result);
+                            if (parametersCollection != null || parametersCollection.ToList().Count > 0)
                             {
                                 try
                                 {
 
                                     uDTMList<ReadSpecifier> readspecifiers = new uDTMList<ReadSpecifier>();
-                                    foreach (uFdiDtm.DataContracts.FdiParameter parameter in parametersCollecton)
+                                    foreach (uFdiDtm.DataContracts.FdiParameter parameter in parametersCollection)
                                     {
                                         if (parameter != null)
                                         {
@@ -1360,9 +1360,9 @@ namespace MelnoTor.Bo.DeviceModel
             Dispose(true);
         }
 
-        protected virtual void Dispose(bool isDisposable)
+        protected virtual void Dispose(bool disposing)
         {
-            if (isDisposable)
+            if (disposing)
             {
                 if (_PackageInfo != null && _PackageInfo.InstanceInfo != null)
                 {

@@ -131,17 +131,17 @@ namespace MelnoTor.Bo.Jobs
         /// <summary>
         /// Method to Dispose all elements
         /// </summary>
-        /// <param name="isDisposed"></param>
-        protected override void Dispose(bool isDisposed)
+        /// <param name="disposing"></param>
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposed)
+            if (disposing)
             {
                 _ProgressCallBack = null;
                 _DataSet = null;
                 _DataSetToCompare = null;
                 _Log = null;
             }
-            base.Dispose(isDisposed);
+            base.Dispose(disposing);
         }
     }
 }

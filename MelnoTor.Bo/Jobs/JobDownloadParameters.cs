@@ -97,7 +97,7 @@ namespace MelnoTor.Bo.Jobs
                 return;
             }
 
-            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownlaodDialogRequest;
+            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownloadDialogRequest;
 
             IAsyncResult createEditContextResult = _FdiServiceClient.BeginCreateEditContext(_InstanceId, EditContextReference.OnlineParameters, null, null);
             EditContextReference editContextReference = _FdiServiceClient.EndCreateEditContext(createEditContextResult);
@@ -132,9 +132,9 @@ namespace MelnoTor.Bo.Jobs
         /// </summary>
         /// <param name="transactionId">the transactionId</param>
         /// <param name="dialogRequest">the dialog request information</param>
-        private void OnHandleUpDownlaodDialogRequest(Guid transactionId, DialogRequest dialogRequest)
+        private void OnHandleUpDownloadDialogRequest(Guid transactionId, DialogRequest dialogRequest)
         {
-            _Log.Info("JobDownloadParameters:: OnHandleUpDownlaodDialogRequest (+) OnHandleUpDownlaodDialogRequest");
+            _Log.Info("JobDownloadParameters:: OnHandleUpDownloadDialogRequest (+) OnHandleUpDownloadDialogRequest");
 
             Action<DialogResponse> responseAction = (dialogResponse) =>
             {
@@ -194,7 +194,7 @@ namespace MelnoTor.Bo.Jobs
             }
             catch (AsyncOperationCancelledException exception)
             {
-                _Log.Exception($"JobDownloadParameters:: OnHandleUpDownlaodDialogRequest: Failed to DialogType Identification of dialogRequest. {exception.Message}", exception);
+                _Log.Exception($"JobDownloadParameters:: OnHandleUpDownloadDialogRequest: Failed to DialogType Identification of dialogRequest. {exception.Message}", exception);
                 FailedParameterList(exception.Message);
                 _FdiServiceClient.Cancel(_InstanceId, _DownloadOperation);
                 responseAction(DialogResponse.Abort);
@@ -205,7 +205,7 @@ namespace MelnoTor.Bo.Jobs
                 FailedParameterList(exception.Message);
                 responseAction(DialogResponse.Abort);
             }
-            _Log.Info("JobDownloadParameters:: OnHandleUpDownlaodDialogRequest (-) OnHandleUpDownlaodDialogRequest");
+            _Log.Info("JobDownloadParameters:: OnHandleUpDownloadDialogRequest (-) OnHandleUpDownloadDialogRequest");
         }
 
         /// <summary>
@@ -220,14 +220,14 @@ namespace MelnoTor.Bo.Jobs
         /// <summary>
         /// Method to Dispose all elements created/stored during online download Job.
         /// </summary>
-        /// <param name="isDisposed"></param>
-        protected override void Dispose(bool isDisposed)
+        /// <param name="disposing"></param>
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposed)
+            if (disposing)
             {
                 if (_FdiServiceClient != null)
                 {
-                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownlaodDialogRequest;
+                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownloadDialogRequest;
                     _FdiServiceClient = null;
                 }
                 _Log = null;
@@ -237,7 +237,7 @@ namespace MelnoTor.Bo.Jobs
                 _FdiServiceClient = null;
                 _ErrorString = null;
 
-                base.Dispose(isDisposed);
+                base.Dispose(disposing);
             }
         }
     }

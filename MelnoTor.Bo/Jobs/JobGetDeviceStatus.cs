@@ -27,13 +27,13 @@ namespace MelnoTor.Bo.Jobs
         /// </summary>
         /// <param name="jobManager">IJobManager object to register the asynchronous call</param>
         /// <param name="instanceId">string object to identify the data associated to a device instance uniquely</param>
-        /// <param name="deviceModel">IFdiservice interface object to get the device parameter value from FDT</param>
+        /// <param name="fdiService">IFdiservice interface object to get the device parameter value from FDT</param>
         /// <param name="logger">ILogger interface object to log the messages to traces</param>
-        public JobGetDeviceStatus(IJobManager jobManager, string instanceId, IFdiService deviceModel, ILogger logger)
+        public JobGetDeviceStatus(IJobManager jobManager, string instanceId, IFdiService fdiService, ILogger logger)
             : base(jobManager)
         {
             _InstanceId = instanceId;
-            _FdiService = deviceModel;
+            _FdiService = fdiService;
             _Log = logger;
         }
 
@@ -45,11 +45,11 @@ namespace MelnoTor.Bo.Jobs
             DeviceStatus deviceStatus = new DeviceStatus() { StatusFlag = StatusFlag.Failure };
             NodeSpecifier nodeSpecifier = new NodeSpecifier("/ActionSet/GetHealthStatus", true); 
          
-            _FdiService.BeginInitLock(_InstanceId, nodeSpecifier, "GetHealthStatus", (InitLockResult) =>
+            _FdiService.BeginInitLock(_InstanceId, nodeSpecifier, "GetHealthStatus", (initLockResult) =>
             {
                 try
                 {
-                    _FdiService.EndInitLock(InitLockResult);
+                    _FdiService.EndInitLock(initLockResult);
                 }
                 catch (Exception ex)
                 {
@@ -58,12 +58,12 @@ namespace MelnoTor.Bo.Jobs
                 try
                 {
 
-                    _FdiService.BeginInvokeAction(_InstanceId, EditContextReference.OnlineParameters, Guid.Empty, nodeSpecifier, (IAsyncResult) =>
+                    _FdiService.BeginInvokeAction(_InstanceId, EditContextReference.OnlineParameters, Guid.Empty, nodeSpecifier, (invokeActionResult) =>
                     {
                         DataValue result = null;
                         try
                         {
-                            result = _FdiService.EndInvokeAction(IAsyncResult);
+                            result = _FdiService.EndInvokeAction(invokeActionResult);
                                              
                             if (result == null || result.Value == null || result.DataType == uFDI.Infrastructure.Datatypes.DataType.ValueUnknown)
                             {
@@ -110,11 +110,11 @@ namespace MelnoTor.Bo.Jobs
         {
             try
             {
-                _FdiService.BeginExitLock(_InstanceId, nodeSpecifier, (ExitLockResult) =>
+                _FdiService.BeginExitLock(_InstanceId, nodeSpecifier, (exitLockResult) =>
                 {
                     try
                     {
-                        _FdiService.EndExitLock(ExitLockResult);
+                        _FdiService.EndExitLock(exitLockResult);
                     }
                     catch (Exception ex)
                     {
@@ -153,16 +153,16 @@ namespace MelnoTor.Bo.Jobs
         /// <summary>
         /// This function releases the resources held by this object
         /// </summary>
-        protected override void Dispose(bool isDisposable)
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposable)
+            if (disposing)
             {
                 if (null != _Log)
                 {
                     this._Log = null;
                 }
             }
-            base.Dispose(isDisposable);
+            base.Dispose(disposing);
         }
     }
 }

@@ -183,7 +183,7 @@ namespace MelnoTor.Bo.Jobs
                                             uDTMList<ReadResult> readResults = _FdiService.EndRead(result1);
                                             if (readResults != null && readResults.Count > 0)
                                             {
-                                                int instance = 0;
+                                                int index = 0;
                                                 foreach (ReadSpecifier readspecifier in readspecifiers)
                                                 {
                                                     if (readspecifier != null)
@@ -191,10 +191,10 @@ namespace MelnoTor.Bo.Jobs
                                                         InstanceDataParameter dataparameter = new InstanceDataParameter()
                                                         {
                                                             Name = readspecifier.Node.NodePath,
-                                                            Value = readResults[instance],
+                                                            Value = readResults[index],
                                                         };
                                                         parameters.Add(dataparameter);
-                                                        instance++;
+                                                        index++;
                                                     }
                                                 }
                                             }
@@ -247,14 +247,14 @@ namespace MelnoTor.Bo.Jobs
         /// <summary>
         /// This function releases the resources held by this object
         /// </summary>
-        protected override void Dispose(bool isDisposed)
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposed)
+            if (disposing)
             {
                 _Log = null;
                 _ProgressCallBack = null;
             }
-            base.Dispose(isDisposed);
+            base.Dispose(disposing);
         }
     }
 }

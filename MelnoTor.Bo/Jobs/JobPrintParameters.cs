@@ -73,7 +73,7 @@ namespace MelnoTor.Bo.Jobs
             _Logger = logger;
             _IsOnline = deviceModel.CommunicationStatus == CommunicationStatus.Online;
         }
-        #endregion ConStructor
+        #endregion Constructor
 
 
         protected override void Execute()
@@ -121,11 +121,11 @@ namespace MelnoTor.Bo.Jobs
                     var numOfPrintItems = 0;
 
                     var printItems = new List<uFdiDtm.DeviceBO.Common.PrintItem>();
-                    foreach (var PrintGroup in printDefinition.PrintGroup)
+                    foreach (var printGroup in printDefinition.PrintGroup)
                     {
-                        foreach (var PrintItem in PrintGroup.PrintItem)
+                        foreach (var printItem in printGroup.PrintItem)
                         {
-                            printItems.Add(PrintItem);
+                            printItems.Add(printItem);
                         }
                     }
                     numOfPrintItems = printItems.Count;
@@ -136,18 +136,18 @@ namespace MelnoTor.Bo.Jobs
                         _AsyncResult.Complete();
                         return;
                     }
-                    foreach (var PrintGroup in printDefinition.PrintGroup)
+                    foreach (var printGroup in printDefinition.PrintGroup)
                     {
                         var reportItem = new ReportGroupInfo();
 
-                        reportItem.GroupName = PrintGroup.Label;
+                        reportItem.GroupName = printGroup.Label;
 
                         reportItem.Parameters = new List<ReportParameter>();
-                        foreach (var PrintItem in PrintGroup.PrintItem)
+                        foreach (var printItem in printGroup.PrintItem)
                         {
                           
                             var parameter = new ReportParameter();
-                            if (PrintItem.Name == null)
+                            if (printItem.Name == null)
                             {
                                 numOfPrintItems -= 1;
                                 continue;
@@ -155,7 +155,7 @@ namespace MelnoTor.Bo.Jobs
                            
                             var editContextType = _IsOnline ? EditContextReference.OnlineParameters : EditContextReference.OfflineParameters;
 
-                            ReadParameterValue(PrintItem.Name, parameter,editContextType, ref itemCount,ref numOfPrintItems);
+                            ReadParameterValue(printItem.Name, parameter,editContextType, ref itemCount,ref numOfPrintItems);
 
                             reportItem.Parameters.Add(parameter);                            
                         }
@@ -174,7 +174,7 @@ namespace MelnoTor.Bo.Jobs
             }                  
         }
 
-        private void ReadParameterValue(string name, ReportParameter reportParameter, EditContextReference editContexRef, ref int numOfItems, ref int printItemcount)
+        private void ReadParameterValue(string name, ReportParameter reportParameter, EditContextReference editContextRef, ref int numOfItems, ref int printItemcount)
         {
             int itemsCount = numOfItems;
             int printItemsCount = printItemcount;
@@ -186,7 +186,7 @@ namespace MelnoTor.Bo.Jobs
           
             DispatcherFrame dispatcherFrame = new DispatcherFrame();
 
-            _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, readSpecifiers, true, 0, result =>
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, readSpecifiers, true, 0, result =>
             {
                 var response = new FdiResponse()
                 {
@@ -199,10 +199,10 @@ namespace MelnoTor.Bo.Jobs
                     short progressPercentage = (short)((float)++itemsCount / printItemsCount * 100);
                     _ProgressCallback(new ProgressInfo(progressPercentage));
                     
-                    var exitMethod = result as AsyncOperation;
-                    if (exitMethod != null)
+                    var operation = result as AsyncOperation;
+                    if (operation != null)
                     {
-                        exitMethod.ThrowIfCancellationRequested();
+                        operation.ThrowIfCancellationRequested();
                     }
 
                     response.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -226,10 +226,10 @@ namespace MelnoTor.Bo.Jobs
                     reportParameter.State = readItemValueResult != null ? "Bad" : "Good";
 
                     reportParameter.Name = string.Empty;
-                    ReadParameterLabel(name, editContexRef, reportParameter, _IsOnline);
+                    ReadParameterLabel(name, editContextRef, reportParameter, _IsOnline);
 
                     reportParameter.Description = string.Empty;
-                    ReadParameterDecription(name, editContexRef, reportParameter, _IsOnline);
+                    ReadParameterDescription(name, editContextRef, reportParameter, _IsOnline);
 
                     reportParameter.Value = string.Empty;
                     if (itemvalueResultCollection[0].Value != null)
@@ -237,11 +237,11 @@ namespace MelnoTor.Bo.Jobs
                         reportParameter.Value = itemvalueResultCollection[0].Value.Value.ToString();
                     }
 
-                    ReadParameterEnumeration(name, editContexRef, reportParameter, reportParameter.Value, _IsOnline);
+                    ReadParameterEnumeration(name, editContextRef, reportParameter, reportParameter.Value, _IsOnline);
 
-                    ReadParameterRange(name, editContexRef, reportParameter, _IsOnline);
+                    ReadParameterRange(name, editContextRef, reportParameter, _IsOnline);
 
-                    ReadParameterUnit(name, editContexRef, reportParameter, _IsOnline);
+                    ReadParameterUnit(name, editContextRef, reportParameter, _IsOnline);
 
                     dispatcherFrame.Continue = false;
                 }
@@ -258,14 +258,14 @@ namespace MelnoTor.Bo.Jobs
             printItemcount = printItemsCount;
         }
 
-        private void ReadParameterUnit(string name, EditContextReference editContexRef, ReportParameter reportParmeter,bool isOnline)
+        private void ReadParameterUnit(string name, EditContextReference editContextRef, ReportParameter reportParameter,bool isOnline)
         {
             var readSpecifiers = new ReadSpecifierList()
                 {
                     new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.UnitSymbol),
                 };
 
-            _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, readSpecifiers, true, 0, result =>
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, readSpecifiers, true, 0, result =>
             {
                 var response = new FdiResponse()
                 {
@@ -275,10 +275,10 @@ namespace MelnoTor.Bo.Jobs
 
                 try
                 {
-                    var exitMethod = result as AsyncOperation;
-                    if (exitMethod != null)
+                    var operation = result as AsyncOperation;
+                    if (operation != null)
                     {
-                        exitMethod.ThrowIfCancellationRequested();
+                        operation.ThrowIfCancellationRequested();
                     }
 
                     response.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -298,7 +298,7 @@ namespace MelnoTor.Bo.Jobs
 
                     if (!string.IsNullOrEmpty((itemvalueResultCollection[0].Value.Value as EUInfo).DisplayName.Text))
                     {
-                        reportParmeter.Unit = (itemvalueResultCollection[0].Value.Value as EUInfo).DisplayName.Text;
+                        reportParameter.Unit = (itemvalueResultCollection[0].Value.Value as EUInfo).DisplayName.Text;
                     }   
                 }
                 catch (Exception ex)
@@ -308,14 +308,14 @@ namespace MelnoTor.Bo.Jobs
             }, null).AsyncWaitHandle.WaitOne();
         }
 
-        private void ReadParameterEnumeration(string name, EditContextReference editContexRef, ReportParameter reportParameter, string display, bool isOnline)
+        private void ReadParameterEnumeration(string name, EditContextReference editContextRef, ReportParameter reportParameter, string display, bool isOnline)
         {
             var readSpecifiers = new ReadSpecifierList()
                 {
                     new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.EnumEntries),
                 };
 
-            _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, readSpecifiers, true, 0, result =>
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, readSpecifiers, true, 0, result =>
             {
                 var response = new FdiResponse()
                 {
@@ -325,10 +325,10 @@ namespace MelnoTor.Bo.Jobs
 
                 try
                 {
-                    var exitMethod = result as AsyncOperation;
-                    if (exitMethod != null)
+                    var operation = result as AsyncOperation;
+                    if (operation != null)
                     {
-                        exitMethod.ThrowIfCancellationRequested();
+                        operation.ThrowIfCancellationRequested();
                     }
 
                     response.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -367,14 +367,14 @@ namespace MelnoTor.Bo.Jobs
         }
 
 
-        private void ReadParameterDecription(string name, EditContextReference editContexRef, ReportParameter reportParameter, bool isOnline)
+        private void ReadParameterDescription(string name, EditContextReference editContextRef, ReportParameter reportParameter, bool isOnline)
         {
             var readSpecifiers = new ReadSpecifierList()
                 {
                     new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.Help),
                 };
 
-            _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, readSpecifiers, true, 0, result =>
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, readSpecifiers, true, 0, result =>
             {
                 var response = new FdiResponse()
                 {
@@ -384,10 +384,10 @@ namespace MelnoTor.Bo.Jobs
 
                 try
                 {
-                    var exitMethod = result as AsyncOperation;
-                    if (exitMethod != null)
+                    var operation = result as AsyncOperation;
+                    if (operation != null)
                     {
-                        exitMethod.ThrowIfCancellationRequested();
+                        operation.ThrowIfCancellationRequested();
                     }
 
                     response.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -407,19 +407,19 @@ namespace MelnoTor.Bo.Jobs
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Exception("JobPrintParameters:ReadParameterDecription:", ex);
+                    _Logger.Exception("JobPrintParameters:ReadParameterDescription:", ex);
                 }
             }, null).AsyncWaitHandle.WaitOne();
         }
 
-        private void ReadParameterLabel(string name, EditContextReference editContexRef, ReportParameter reportParameter, bool isOnline)
+        private void ReadParameterLabel(string name, EditContextReference editContextRef, ReportParameter reportParameter, bool isOnline)
         {
             var readSpecifiers = new ReadSpecifierList()
                 {
                     new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.Label),
                 };
 
-            _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, readSpecifiers, true, 0, result =>
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, readSpecifiers, true, 0, result =>
             {
                 var response = new FdiResponse()
                 {
@@ -429,10 +429,10 @@ namespace MelnoTor.Bo.Jobs
 
                 try
                 {
-                    var exitMethod = result as AsyncOperation;
-                    if (exitMethod != null)
+                    var operation = result as AsyncOperation;
+                    if (operation != null)
                     {
-                        exitMethod.ThrowIfCancellationRequested();
+                        operation.ThrowIfCancellationRequested();
                     }
 
                     response.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -457,14 +457,14 @@ namespace MelnoTor.Bo.Jobs
             }, null).AsyncWaitHandle.WaitOne();
         }
 
-       private void ReadParameterRange(string name, EditContextReference editContexRef, ReportParameter reportParameter, bool isOnline)
+       private void ReadParameterRange(string name, EditContextReference editContextRef, ReportParameter reportParameter, bool isOnline)
         {
             var readSpecifiers = new ReadSpecifierList()
                 {
                     new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.ValueRange),
                 };
 
-            _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, readSpecifiers, true, 0, result =>
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, readSpecifiers, true, 0, result =>
             {
                 var response = new FdiResponse()
                 {
@@ -474,10 +474,10 @@ namespace MelnoTor.Bo.Jobs
 
                 try
                 {
-                    var exitMethod = result as AsyncOperation;
-                    if (exitMethod != null)
+                    var operation = result as AsyncOperation;
+                    if (operation != null)
                     {
-                        exitMethod.ThrowIfCancellationRequested();
+                        operation.ThrowIfCancellationRequested();
                     }
                     response.ResponseData = _ServiceClientProxy.EndRead(result);
 

@@ -21,16 +21,16 @@ namespace MelnoTor.Bo.Jobs
     {
         private IFdiService _FdiService;
         private uDTM.Common.ILogger _Log;
-        private List<ParameterInformation> _ParametersMap;
+        private List<ParameterInformation> _ParameterMap;
         private FdtList<ReadRequest> _ReadRequest;
         private ProgressCallback _Progress;
         private string _InstanceId;
-        private string _id;
-        public JobReadDeviceParameters(IJobManager jobManager, List<ParameterInformation> exportItemMap, FdtList<ReadRequest> request, ProgressCallback progress, IFdiService device,string instanceId,uDTM.Common.ILogger logger) : base(jobManager)
+        private string _DataId;
+        public JobReadDeviceParameters(IJobManager jobManager, List<ParameterInformation> parameterMap, FdtList<ReadRequest> request, ProgressCallback progress, IFdiService fdiService,string instanceId,uDTM.Common.ILogger logger) : base(jobManager)
         {
-            this._FdiService = device;
+            this._FdiService = fdiService;
             this._Log = logger;
-            this._ParametersMap = exportItemMap;
+            this._ParameterMap = parameterMap;
             this._ReadRequest = request;
             this._Progress = progress;
             this._InstanceId = instanceId;
@@ -48,22 +48,22 @@ namespace MelnoTor.Bo.Jobs
             FdtList<ResponseInfo> responseInfo = new FdtList<ResponseInfo>();
             List<string> ids = new List<string>();
             int counter = 0;
-            var Requests = _ReadRequest.Count;
+            var requestCount = _ReadRequest.Count;
             uFDI.Infrastructure.Datatypes.uDTMList<ReadSpecifier> parametersToRead = new uFDI.Infrastructure.Datatypes.uDTMList<ReadSpecifier>();
             DateTime dateTime = DateTime.Now;
             foreach (ReadRequest parameter in _ReadRequest)
             {
                 if (parameter != null)
                 {
-                    _id = parameter.DataId;
+                    _DataId = parameter.DataId;
                     dateTime = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
 
-                    ParameterInformation parameterMap = _ParametersMap.Find(P => P.Id.ToString() == _id);
+                    ParameterInformation parameterMap = _ParameterMap.Find(P => P.Id.ToString() == _DataId);
                     if (parameterMap == null)
                     {
                         responseInfo.Add(new ResponseInfo()
                         {
-                            DataId = _id,
+                            DataId = _DataId,
                             TimeStamp = dateTime,
                             Quality = new QualityInfo(QualityIndicator.Bad),
                             ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidDataId)
@@ -72,7 +72,7 @@ namespace MelnoTor.Bo.Jobs
                     else
                     {
                         parametersToRead.Add(new ReadSpecifier(new NodeSpecifier(parameterMap.Name, true), uFDI.Infrastructure.DeviceAccess.AttributeType.ParameterImage));
-                        ids.Add(_id);
+                        ids.Add(_DataId);
                        
                     }
                 }
@@ -86,7 +86,7 @@ namespace MelnoTor.Bo.Jobs
                     {
                         responseInfo.Add(new ResponseInfo()
                         {
-                            DataId = _id,
+                            DataId = _DataId,
                             TimeStamp = dateTime,
                             Quality = new QualityInfo(QualityIndicator.Good),
                             ErrorInfo = new DataAccessErrorInfo(DataAccessError.NoDataAvailable)
@@ -96,12 +96,12 @@ namespace MelnoTor.Bo.Jobs
 
                     for (int index = 0; parameterList != null && index < parameterList.Count; index++)
                     {
-                        var ParameterToRead = parameterList[index];
+                        var readResult = parameterList[index];
                         DataValue fdtData = null;
                         ResponseInfo responseInfoSingle = new ResponseInfo();
-                        if (ParameterToRead != null && ParameterToRead.Value != null)
+                        if (readResult != null && readResult.Value != null)
                         {
-                            fdtData = ToFdtDataValue(ParameterToRead.Value.DataType.GetFdtDataType(), ParameterToRead.Value.Value);
+                            fdtData = ToFdtDataValue(readResult.Value.DataType.GetFdtDataType(), readResult.Value.Value);
 
                         }
                         else
@@ -129,8 +129,8 @@ namespace MelnoTor.Bo.Jobs
 
                 finally
                 {
-                    counter = Requests;
-                    var progress = (short)((float)counter / Requests * 100);
+                    counter = requestCount;
+                    var progress = (short)((float)counter / requestCount * 100);
                     _Progress.Invoke(new uDTM.Common.DataContracts.ProgressInfo(progress));
 
                 }
@@ -212,10 +212,10 @@ namespace MelnoTor.Bo.Jobs
                 case Datatype.ByteArrayType:
                     string byteString = value.ToString();
                     byte[] byteArray = new byte[(byteString.Length + 1) / 2];
-                    long hex_int;
-                    if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hex_int))
+                    long hexNumber;
+                    if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hexNumber))
                         return data;
-                    byte[] hexBytes = BitConverter.GetBytes(hex_int);
+                    byte[] hexBytes = BitConverter.GetBytes(hexNumber);
                     Array.Reverse(hexBytes);
                     Array.Copy(hexBytes, hexBytes.Length - byteArray.Length, byteArray, 0, byteArray.Length);
                     return new BinaryByteArrayValue(byteArray);
@@ -225,9 +225,9 @@ namespace MelnoTor.Bo.Jobs
             }
         }
 
-    protected override void Dispose(bool isDisposed)
+    protected override void Dispose(bool disposing)
         {
-            if (isDisposed)
+            if (disposing)
             {
                 if (_ReadRequest != null)
                 {
@@ -238,7 +238,7 @@ namespace MelnoTor.Bo.Jobs
                 _FdiService = null;
                 _Log = null;
             }
-            base.Dispose(isDisposed);
+            base.Dispose(disposing);
         }
     }
 }

@@ -18,12 +18,12 @@ namespace MelnoTor.Bo.Jobs
     {
         private IFdiService _FdiService;
         private uDTM.Common.ILogger _Log;
-        private List<ParameterInformation> _ExportItemsMap;
+        private List<ParameterInformation> _ParameterMap;
         private FdtList<ReadRequest> _ReadRequest;
         private ProgressCallback _Progress;
         private string _InstanceId;
        public JobReadInstanceParameters(IJobManager jobManager,
-            List<ParameterInformation> exportItemMap,
+            List<ParameterInformation> parameterMap,
             FdtList<ReadRequest> request,
             ProgressCallback progress,
             string instanceId,IFdiService fdiService,uDTM.Common.ILogger logger)
@@ -31,7 +31,7 @@ namespace MelnoTor.Bo.Jobs
         {
             this._FdiService = fdiService;
             this._Log = logger;
-            this._ExportItemsMap = exportItemMap;
+            this._ParameterMap = parameterMap;
             this._ReadRequest = request;
             this._Progress = progress;
             this._InstanceId = instanceId;
@@ -44,7 +44,7 @@ namespace MelnoTor.Bo.Jobs
             FdtList<ResponseInfo> responseInfo = new FdtList<ResponseInfo>();
 
             int counter = 0;
-            var Requests = _ReadRequest.Count;
+            var requestCount = _ReadRequest.Count;
             uFDI.Infrastructure.Datatypes.uDTMList<ReadSpecifier> parametersToRead =new uFDI.Infrastructure.Datatypes.uDTMList<ReadSpecifier>();
             foreach (ReadRequest parameter in _ReadRequest)
             {
@@ -53,7 +53,7 @@ namespace MelnoTor.Bo.Jobs
                     string id = parameter.DataId;
                     DateTime dateTime = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
                     
-                    ParameterInformation parameterMap = _ExportItemsMap.Find(P => P.Id.ToString() == id);
+                    ParameterInformation parameterMap = _ParameterMap.Find(P => P.Id.ToString() == id);
                     if (parameterMap == null)
                     {
                         responseInfo.Add(new ResponseInfo()
@@ -84,8 +84,8 @@ namespace MelnoTor.Bo.Jobs
                                 continue;
                             }
 
-                            var ParameterToRead = parameterList.ToList().LastOrDefault();
-                            if (ParameterToRead == null || (ParameterToRead.Value == null))
+                            var readResult = parameterList.ToList().LastOrDefault();
+                            if (readResult == null || (readResult.Value == null))
                             {
                                 if (parameterMap != null)
                                 {
@@ -95,7 +95,7 @@ namespace MelnoTor.Bo.Jobs
                                 continue;
                             }
 
-                          DataValue fdtData = ToFdtDataValue(ParameterToRead.Value.DataType.GetFdtDataType(), ParameterToRead.Value.Value);
+                          DataValue fdtData = ToFdtDataValue(readResult.Value.DataType.GetFdtDataType(), readResult.Value.Value);
 
                             responseInfo.Add(new ResponseInfo()
                                          {
@@ -116,7 +116,7 @@ namespace MelnoTor.Bo.Jobs
                         finally
                         {
                             counter++;
-                            var progress = (short)((float)counter / Requests * 100);
+                            var progress = (short)((float)counter / requestCount * 100);
                             _Progress.Invoke(new uDTM.Common.DataContracts.ProgressInfo(progress));
 
                         }
@@ -225,10 +225,10 @@ namespace MelnoTor.Bo.Jobs
                 case Datatype.ByteArrayType:
                     string byteString = value.ToString();
                     byte[] byteArray = new byte[(byteString.Length + 1) / 2];
-                    long hex_int;
-                    if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hex_int))
+                    long hexNumber;
+                    if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hexNumber))
                         return data;
-                    byte[] hexBytes = BitConverter.GetBytes(hex_int);
+                    byte[] hexBytes = BitConverter.GetBytes(hexNumber);
                     Array.Reverse(hexBytes);
                     Array.Copy(hexBytes, hexBytes.Length - byteArray.Length, byteArray, 0, byteArray.Length);
                     return new BinaryByteArrayValue(byteArray);
@@ -237,9 +237,9 @@ namespace MelnoTor.Bo.Jobs
                     throw new FdtInvalidValueException("Failed to convert the value, unknown dataType received");
             }
         }
-        protected override void Dispose(bool isDisposed)
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposed)
+            if (disposing)
             {
                 if (_ReadRequest != null)
                 {
@@ -250,7 +250,7 @@ namespace MelnoTor.Bo.Jobs
                 _FdiService = null;
                 _Log = null;
             }
-            base.Dispose(isDisposed);
+            base.Dispose(disposing);
         }
     }
 }

@@ -53,7 +53,7 @@ namespace MelnoTor.Bo.Jobs
                 return;
             }
 
-            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownlaodDialogRequest;
+            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownloadDialogRequest;
 
             IAsyncResult operationOnlineParam = _FdiServiceClient.BeginCreateEditContext(_InstanceId, uFdiDtm.DataContracts.EditContextReference.OnlineParameters, null, null);
             EditContextReference editContext = _FdiServiceClient.EndCreateEditContext(operationOnlineParam);
@@ -92,7 +92,7 @@ namespace MelnoTor.Bo.Jobs
             }
         }
 
-        private void OnHandleUpDownlaodDialogRequest(Guid transactionId, uFdiDtm.DataContracts.UpDownload.DialogRequest dialogRequest)
+        private void OnHandleUpDownloadDialogRequest(Guid transactionId, uFdiDtm.DataContracts.UpDownload.DialogRequest dialogRequest)
         {
             Action<DialogResponse> sendResponse = (DialogResponse dialogResponse) =>
             {
@@ -184,13 +184,13 @@ namespace MelnoTor.Bo.Jobs
             _ErrorString.AppendLine(errorDetails);
         }
 
-        protected override void Dispose(bool isDisposed)
+        protected override void Dispose(bool disposing)
         {
-            if (isDisposed)
+            if (disposing)
             {
                 if (_FdiServiceClient != null)
                 {
-                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownlaodDialogRequest;
+                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownloadDialogRequest;
                     _FdiServiceClient = null;
                 }
                 _Log = null;
@@ -200,7 +200,7 @@ namespace MelnoTor.Bo.Jobs
                 _FdiServiceClient = null;
                 _ErrorString = null;
 
-                base.Dispose(isDisposed);
+                base.Dispose(disposing);
             }
         }
     }

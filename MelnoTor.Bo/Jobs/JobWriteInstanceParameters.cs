@@ -25,97 +25,97 @@ namespace MelnoTor.Bo.Jobs
         private readonly ProgressCallback _ProgressCallback;
         private readonly string _InstanceId;
 
-        public JobWriteInstanceParameters(IJobManager jobManager, List<ParameterInformation> exportItemMap, FdtList<WriteRequest> request, ProgressCallback progress, string instanceId, uFdiDtm.DeviceBO.Interfaces.IFdiService _FdiService, ILogger logger)
+        public JobWriteInstanceParameters(IJobManager jobManager, List<ParameterInformation> parameterMap, FdtList<WriteRequest> request, ProgressCallback progress, string instanceId, uFdiDtm.DeviceBO.Interfaces.IFdiService fdiService, ILogger logger)
             : base(jobManager)
         {
-            this._FdiService = _FdiService;
+            this._FdiService = fdiService;
             _Log = logger;
             _WriteRequest = request;
-            _ParameterMap = exportItemMap;
+            _ParameterMap = parameterMap;
             _ProgressCallback = progress;
             _InstanceId = instanceId;
         }
 
         protected override void Execute()
         {
-            FdtList<ResponseInfo> _responseInfoList = new FdtList<ResponseInfo>();
+            FdtList<ResponseInfo> responseInfoList = new FdtList<ResponseInfo>();
 
 			
 			_Log.Error("JobWriteInstanceParameters::Execute:(+)");
 
-            int _totalRequests = _WriteRequest.Count;
+            int totalRequests = _WriteRequest.Count;
 
-            foreach (WriteRequest _req in _WriteRequest)
+            foreach (WriteRequest writeRequest in _WriteRequest)
             {
-                if (_req != null)
+                if (writeRequest != null)
                 {
-                    string _dataId = _req.DataId;
-                    DateTime _currentTime = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    ParameterInformation _mapItem = _ParameterMap.Find(P => P.Id.ToString() == _dataId);
+                    string dataId = writeRequest.DataId;
+                    DateTime currentTime = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
+                    ParameterInformation mapItem = _ParameterMap.Find(P => P.Id.ToString() == dataId);
 
-                    if (_mapItem != null)
+                    if (mapItem != null)
                     {
                         // Do conversio here and add here
-                        DataValue _fdiDataValue = ToFdiDataValue(_mapItem.DataType, _req.DataValue.Value);
-                        uDTMList<WriteSpecifier> _writeSpecifiers = new uDTMList<WriteSpecifier> {
-                            new WriteSpecifier( new NodeSpecifier( _mapItem.Name, false),
-                                                _fdiDataValue)
+                        DataValue fdiDataValue = ToFdiDataValue(mapItem.DataType, writeRequest.DataValue.Value);
+                        uDTMList<WriteSpecifier> writeSpecifiers = new uDTMList<WriteSpecifier> {
+                            new WriteSpecifier( new NodeSpecifier( mapItem.Name, false),
+                                                fdiDataValue)
                         };
-                        string _containerPath = "InstanceParameters";
-                        NodeSpecifier _specifier = new NodeSpecifier(_containerPath, false);
+                        string containerPath = "InstanceParameters";
+                        NodeSpecifier containerNode = new NodeSpecifier(containerPath, false);
 
                         try
                         {
-                            IAsyncResult _asyncResult = _FdiService.BeginInitLock(_InstanceId, _specifier, _containerPath, null, null);
-                            _FdiService.EndInitLock(_asyncResult);
+                            IAsyncResult asyncResult = _FdiService.BeginInitLock(_InstanceId, containerNode, containerPath, null, null);
+                            _FdiService.EndInitLock(asyncResult);
 
-                            _asyncResult = _FdiService.BeginWrite(_InstanceId, EditContextReference.OfflineParameters, _writeSpecifiers, true, null, null);
-                            _asyncResult.AsyncWaitHandle.WaitOne();
+                            asyncResult = _FdiService.BeginWrite(_InstanceId, EditContextReference.OfflineParameters, writeSpecifiers, true, null, null);
+                            asyncResult.AsyncWaitHandle.WaitOne();
 
-                            uDTMList<WriteResult> _fdiResult = _FdiService.EndWrite(_asyncResult);
+                            uDTMList<WriteResult> fdiResult = _FdiService.EndWrite(asyncResult);
 
-                            if ((_fdiResult != null) && (_fdiResult.Count > 0))
+                            if ((fdiResult != null) && (fdiResult.Count > 0))
                             {
-                                WriteResult _writeResult = _fdiResult.Find(w => w.ResultCode != 0);
-                                if (_writeResult != null)
+                                WriteResult writeResult = fdiResult.Find(w => w.ResultCode != 0);
+                                if (writeResult != null)
                                 {
-                                    _responseInfoList.Add(new ResponseInfo() { DataId = _dataId, TimeStamp = _currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
+                                    responseInfoList.Add(new ResponseInfo() { DataId = dataId, TimeStamp = currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
                                     continue;
                                 }
-                                _responseInfoList.Add(new ResponseInfo() { DataId = _dataId, TimeStamp = _currentTime, Quality = new QualityInfo(QualityIndicator.Good), DataValue = _req.DataValue });
+                                responseInfoList.Add(new ResponseInfo() { DataId = dataId, TimeStamp = currentTime, Quality = new QualityInfo(QualityIndicator.Good), DataValue = writeRequest.DataValue });
                             }
                             else
                             {
-                                _responseInfoList.Add(new ResponseInfo() { DataId = _dataId, TimeStamp = _currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
+                                responseInfoList.Add(new ResponseInfo() { DataId = dataId, TimeStamp = currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
                             }
                             continue;
                         }
-                        catch (Exception _Exception)
+                        catch (Exception exception)
                         {
-                            _Log.Exception("JobWriteInstanceParameters::Execute:Failed to write the parameter, exception occured", _Exception);
-                            _responseInfoList.Add(new ResponseInfo() { DataId = _dataId, TimeStamp = _currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
+                            _Log.Exception("JobWriteInstanceParameters::Execute:Failed to write the parameter, exception occured", exception);
+                            responseInfoList.Add(new ResponseInfo() { DataId = dataId, TimeStamp = currentTime, Quality = new QualityInfo(QualityIndicator.Bad), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
                         }
                         finally
                         {
                             try
                             {
-                                IAsyncResult _ExitLockResult = _FdiService.BeginExitLock(_InstanceId, _specifier, null, null);
-                                _FdiService.EndExitLock(_ExitLockResult);
+                                IAsyncResult exitLockResult = _FdiService.BeginExitLock(_InstanceId, containerNode, null, null);
+                                _FdiService.EndExitLock(exitLockResult);
                             }
-                            catch (Exception _Exception)
+                            catch (Exception exception)
                             {
-                                _Log.Exception("JobWriteInstanceParameters::Execute:Failed to write the parameter, exception occured", _Exception);
+                                _Log.Exception("JobWriteInstanceParameters::Execute:Failed to write the parameter, exception occured", exception);
                             }
                         }
                     }
                     else
                     {
-                        _responseInfoList.Add(new ResponseInfo() { DataId = _dataId, TimeStamp = _currentTime, Quality = new QualityInfo(QualityIndicator.BadConfigurationError), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
+                        responseInfoList.Add(new ResponseInfo() { DataId = dataId, TimeStamp = currentTime, Quality = new QualityInfo(QualityIndicator.BadConfigurationError), ErrorInfo = new DataAccessErrorInfo(DataAccessError.InvalidItemId) });
                     }
                 }
             }
 
-            (_AsyncResult as AsyncOperation<object>).Complete(_responseInfoList);
+            (_AsyncResult as AsyncOperation<object>).Complete(responseInfoList);
         }
 
         public static DataValue ToFdiDataValue(DataType dataType, object value)

@@ -108,7 +108,7 @@ namespace uDTM2.Base.Common
 
         public void Dispose() => Dispose(true);
 
-        protected virtual void Dispose(bool isDisposable) { }
+        protected virtual void Dispose(bool disposing) { }
     }
 
     public abstract class ProcessDataBase

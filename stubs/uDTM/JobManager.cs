@@ -55,7 +55,7 @@ namespace uDTM.Common.JobManager
 
         public void Dispose() => Dispose(true);
 
-        protected virtual void Dispose(bool isDisposed) { }
+        protected virtual void Dispose(bool disposing) { }
     }
 
     public class JobManager : IJobManager
