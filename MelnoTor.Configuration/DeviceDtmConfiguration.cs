@@ -89,22 +89,22 @@ namespace MelnoTor.Configuration
         protected override void InitializeDtm()
         {
             this._DeviceTypeConfigurations = new System.Collections.Generic.List<Fdt.Dtm.CommonComponent.Contract.Configuration.TypeConfiguration>();
-            IdentityInfo identity2 = new IdentityInfo(DEVICE_TYPE_ID582870101, DEVICE_TYPE_NAME582870101, DEVICE_TYPE_VENDOR582870101, "1.0");
-            DatasetFormatId formatId2 = new DatasetFormatId(DEVICE_TYPE_DATASET_FORMAT_ID582870101);
-            BusCategory parentBusCategoryId2 = HartBasicInfo.CreateBusCategory(BusCategory.CategoryType.Undefined);
-            DeviceClassification classification2 = new DeviceClassification(DeviceClassification.ClassificationId.Undefined);
-            DeviceTypeConfiguration typeConfiguration2 = new DeviceTypeConfiguration(DeviceTypeCategory.PhysicalDevice, identity2, formatId2, parentBusCategoryId2, CommunicationCapability.Unknown, classification2);
-            typeConfiguration2.Date = System.DateTime.Now.ToString("yyyy-MM-dd");
-            this.UpdateDeviceIdentInfo(ref typeConfiguration2, new DeviceIdentValue<int?>(24808), new DeviceIdentValue<int?>(58287));
-            typeConfiguration2.Descriptor = DEVICE_TYPE_DESCRIPTION582870101;
-            this._DeviceTypeConfigurations.Add(typeConfiguration2);
+            IdentityInfo identity = new IdentityInfo(DEVICE_TYPE_ID582870101, DEVICE_TYPE_NAME582870101, DEVICE_TYPE_VENDOR582870101, "1.0");
+            DatasetFormatId formatId = new DatasetFormatId(DEVICE_TYPE_DATASET_FORMAT_ID582870101);
+            BusCategory parentBusCategoryId = HartBasicInfo.CreateBusCategory(BusCategory.CategoryType.Undefined);
+            DeviceClassification classification = new DeviceClassification(DeviceClassification.ClassificationId.Undefined);
+            DeviceTypeConfiguration typeConfiguration = new DeviceTypeConfiguration(DeviceTypeCategory.PhysicalDevice, identity, formatId, parentBusCategoryId, CommunicationCapability.Unknown, classification);
+            typeConfiguration.Date = System.DateTime.Now.ToString("yyyy-MM-dd");
+            this.UpdateDeviceIdentInfo(ref typeConfiguration, new DeviceIdentValue<int?>(24808), new DeviceIdentValue<int?>(58287));
+            typeConfiguration.Descriptor = DEVICE_TYPE_DESCRIPTION582870101;
+            this._DeviceTypeConfigurations.Add(typeConfiguration);
         }
 
         private void UpdateDeviceIdentInfo(ref DeviceTypeConfiguration deviceTypeConfiguration, DeviceIdentValue<int?> manufacID, DeviceIdentValue<int?> deviceTypeID)
         {
             HartDeviceIdentInfo hartDeviceIdentInfo = new HartDeviceIdentInfo(HartBasicInfo.ProtocolId, manufacID, deviceTypeID, new DeviceIdentValue<int?>(0), new DeviceIdentValue<int?>(0), new DeviceIdentValue<int?>(0), new DeviceIdentValue<int?>(0), new DeviceIdentValue<int?>(0), new DeviceIdentValue<int?>(0), new DeviceIdentValue<int?>(0));
-            DeviceIdentInfo<HartDeviceIdentInfo> deviceIdentInfo2 = new DeviceIdentInfo<HartDeviceIdentInfo>(DeviceSupportLevel.ExplicitDeviceType, hartDeviceIdentInfo);
-            deviceTypeConfiguration.AddDeviceIdentInfo(HartBasicInfo.CreateBusCategory(BusCategory.CategoryType.Undefined), deviceIdentInfo2);
+            DeviceIdentInfo<HartDeviceIdentInfo> deviceIdentInfo = new DeviceIdentInfo<HartDeviceIdentInfo>(DeviceSupportLevel.ExplicitDeviceType, hartDeviceIdentInfo);
+            deviceTypeConfiguration.AddDeviceIdentInfo(HartBasicInfo.CreateBusCategory(BusCategory.CategoryType.Undefined), deviceIdentInfo);
         }
     }
 }

@@ -6,9 +6,9 @@ namespace MelnoTor.Configuration
     internal static class Extension
     {
         internal static DeviceClassification.ClassificationId GetFdtClassificationId(
-            this ClassificationId fdiClassficiationId)
+            this ClassificationId fdiClassificationId)
         {
-            switch (fdiClassficiationId)
+            switch (fdiClassificationId)
             {
                 case ClassificationId.ControlValve:
                 case ClassificationId.FinalControlElement:

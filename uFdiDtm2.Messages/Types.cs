@@ -137,12 +137,12 @@ namespace uFdiDtm2.Messages
     public sealed class SubscribeRequestMessage : DtmRequestMessage
     {
         public SubscribeRequestMessage(string instanceId, String invokeId, SubscriptionId subscriptionId,
-            uDTMList<MonitoredItemSpecifier> moniteredItems, Boolean returnInnerErrorInfo)
+            uDTMList<MonitoredItemSpecifier> monitoredItems, Boolean returnInnerErrorInfo)
         {
             this.InstanceId = instanceId;
             this.InvokeId = invokeId;
             this.SubscriptionId = subscriptionId;
-            this.MonitoredItemsToAdd = moniteredItems;
+            this.MonitoredItemsToAdd = monitoredItems;
             this.ReturnInnerErrorInfo = returnInnerErrorInfo;
         }
 
@@ -186,12 +186,12 @@ namespace uFdiDtm2.Messages
     [DataContractAttribute]
     public sealed class UnsubscribeRequestMessage : DtmRequestMessage
     {
-        public UnsubscribeRequestMessage(string instanceId, String invokeId, SubscriptionId subscriptionId, uDTMList<MonitoredItemId> moniteredItemIds)
+        public UnsubscribeRequestMessage(string instanceId, String invokeId, SubscriptionId subscriptionId, uDTMList<MonitoredItemId> monitoredItemIds)
         {
             this.InstanceId = instanceId;
             this.InvokeId = invokeId;
             this.SubscriptionId = subscriptionId;
-            this.MonitoredItemIds = moniteredItemIds;
+            this.MonitoredItemIds = monitoredItemIds;
         }
 
         [DataMember]
