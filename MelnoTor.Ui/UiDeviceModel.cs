@@ -76,7 +76,7 @@ namespace MelnoTor.Ui
             _OnlineRootMenus = new List<EntryPoint>();
 
             InitializeLogger();
-            _Resources = GetResourceManger(Thread.CurrentThread.CurrentUICulture);
+            _Resources = GetResourceManager(Thread.CurrentThread.CurrentUICulture);
         }
 
 
@@ -232,7 +232,7 @@ namespace MelnoTor.Ui
             _Log.Info("UIDeviceModel (-) AddDeviceRootMenuList");
         }
 
-        private ResourceManager GetResourceManger(CultureInfo culture)
+        private ResourceManager GetResourceManager(CultureInfo culture)
         {
             if (culture.Name == "en-US")
             {
@@ -333,22 +333,22 @@ namespace MelnoTor.Ui
         /// <returns>Initialization of device</returns>
         private bool InitializeDevice()
         {
-            bool isDInitialized = false;
+            bool isInitialized = false;
             Fdt.Dtm.TypeInfo info = _GuiComponent == null ? null : _GuiComponent.GetDtmTypeInfo();
             if (info == null || string.IsNullOrEmpty(info.ProductName))
             {
                 return false;
             }
-            return isDInitialized;
+            return isInitialized;
         }
-        #region Dispose Patten
+        #region Dispose Pattern
         public void Dispose()
         {
             Dispose(true);
         }
-        private void Dispose(bool isDisposable)
+        private void Dispose(bool disposing)
         {
-            if (isDisposable)
+            if (disposing)
             {
                 _GuiComponent = null;
 

@@ -6,8 +6,8 @@ using System.Runtime.Remoting.Messaging;
 using uFDI.Infrastructure;
 using uFDI.Infrastructure.Datatypes;
 using uFDI.Infrastructure.DeviceAccess;
-using uFdiDtmIDataAccess = uFDI.Infrastructure.DeviceAccess;
-using uFdiDtm2Data = uFdiDtm.DataContracts;
+using uFdiDeviceAccess = uFDI.Infrastructure.DeviceAccess;
+using uFdiDtmData = uFdiDtm.DataContracts;
 using Fdt.Dtm.CommonComponent.Contract.UserInterface;
 using Fdt;
 using Fdt.Dtm;
@@ -40,8 +40,8 @@ using uFdiDtm = uFdiDtm;
             remove { _OnDataChangeCallback -= value; }
         }
 
-        private event uFdiDtm2Data.ActionManagement.HandleActionRequest _OnHandleActionRequest;
-        public event uFdiDtm2Data.ActionManagement.HandleActionRequest HandleActionRequest
+        private event uFdiDtmData.ActionManagement.HandleActionRequest _OnHandleActionRequest;
+        public event uFdiDtmData.ActionManagement.HandleActionRequest HandleActionRequest
         {
             add { _OnHandleActionRequest += value; }
             remove { _OnHandleActionRequest -= value; }
@@ -85,8 +85,8 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginBrowse(string instanceId,
-                                        uFdiDtm2Data.EditContextReference editContextReference,
-                                        uFdiDtmIDataAccess.NodeSpecifier nodeToBrowse,
+                                        uFdiDtmData.EditContextReference editContextReference,
+                                        uFdiDeviceAccess.NodeSpecifier nodeToBrowse,
                                         AsyncCallback asyncCallback,
                                         object asyncState)
         {
@@ -157,14 +157,14 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginCreateSubscription(string instanceId,
-                                                uFdiDtm2Data.EditContextReference editContextReference,
+                                                uFdiDtmData.EditContextReference editContextReference,
                                                 uint requestedUpdateRate,
                                                 AsyncCallback asyncCallback,
                                                 object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCreateSubscription");
             IAsyncResult asyncResult = null;
-            Func<uFdiDtm2Data.SubscriptionData> func = () =>
+            Func<uFdiDtmData.SubscriptionData> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
 
@@ -214,10 +214,10 @@ using uFdiDtm = uFdiDtm;
             return asyncResult;
         }
 
-        public uFdiDtm2Data.SubscriptionData EndCreateSubscription(IAsyncResult asyncResult)
+        public uFdiDtmData.SubscriptionData EndCreateSubscription(IAsyncResult asyncResult)
         {
-            Func<uFdiDtm2Data.SubscriptionData> func =
-                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtm2Data.SubscriptionData>;
+            Func<uFdiDtmData.SubscriptionData> func =
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtmData.SubscriptionData>;
 
             if (func == null)
             {
@@ -387,8 +387,8 @@ using uFdiDtm = uFdiDtm;
         {
 
             _Log.Info("UiDmsHandler (+) BeginUnsubscribe");
-            ManualAsyncOperation<uDTMList<UnsubscribeResult>> asynResult = null;
-            asynResult = new ManualAsyncOperation<uDTMList<UnsubscribeResult>>((result, cancelToken) =>
+            ManualAsyncOperation<uDTMList<UnsubscribeResult>> asyncResult = null;
+            asyncResult = new ManualAsyncOperation<uDTMList<UnsubscribeResult>>((result, cancelToken) =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
 
@@ -404,7 +404,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { requestMessage });
                 });
 
-                Register(strInvokeId, asynResult);
+                Register(strInvokeId, asyncResult);
 
                 // Execute function synhrone. 
                 asyncOperation.AsyncWaitHandle.WaitOne();
@@ -414,7 +414,7 @@ using uFdiDtm = uFdiDtm;
                     return _GuiComponent.DtmUiMessaging.EndSendMessages(asyncOperation);
                 });
 
-                Unregister(asynResult);
+                Unregister(asyncResult);
 
                 if (responseMessages == null || responseMessages.Count == 0)
                 {
@@ -428,28 +428,28 @@ using uFdiDtm = uFdiDtm;
                     return;
                 }
                 _Log.Info("UiDmsHandler (-) BeginUnsubscribe");
-                asynResult.SetComplete((responseMessages.First() as uFdiDtm2.UnsubscribeResponseMessage).UnsubscribeResults);
+                asyncResult.SetComplete((responseMessages.First() as uFdiDtm2.UnsubscribeResponseMessage).UnsubscribeResults);
                 return;
             }, callback, asyncState, _Log);
 
-            asynResult.Execute();
-            return asynResult;
+            asyncResult.Execute();
+            return asyncResult;
         }
 
         public uDTMList<UnsubscribeResult> EndUnsubscribe(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndUnsubscribe");
-            ManualAsyncOperation<uDTMList<UnsubscribeResult>> aresult = asyncResult as ManualAsyncOperation<uDTMList<UnsubscribeResult>>;
-            if (aresult == null)
+            ManualAsyncOperation<uDTMList<UnsubscribeResult>> operation = asyncResult as ManualAsyncOperation<uDTMList<UnsubscribeResult>>;
+            if (operation == null)
             {
                 return (null);
             }
             _Log.Info("UiDmsHandler (-) EndUnsubscribe");
-            return aresult.Result;
+            return operation.Result;
         }
 
         public IAsyncResult BeginRead(string instanceId,
-                                        uFdiDtm2Data.EditContextReference editContextReference,
+                                        uFdiDtmData.EditContextReference editContextReference,
                                         uDTMList<ReadSpecifier> attributesToRead,
                                         bool returnInnerErrorInfo,
                                         uint maxAge,
@@ -526,7 +526,7 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginWrite(string instanceId,
-                                        uFdiDtm2Data.EditContextReference editContextReference,
+                                        uFdiDtmData.EditContextReference editContextReference,
                                         uDTMList<WriteSpecifier> variablesToWrite,
                                         bool returnInnerErrorInfo,
                                         AsyncCallback callback,
@@ -598,7 +598,7 @@ using uFdiDtm = uFdiDtm;
             return func.EndInvoke(asyncResult);
         }
         public IAsyncResult BeginInitLock(string instanceId,
-                                            uFdiDtmIDataAccess.NodeSpecifier node,
+                                            uFdiDeviceAccess.NodeSpecifier node,
                                             string context,
                                             AsyncCallback callback,
                                             object asyncState)
@@ -655,7 +655,7 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginExitLock(string instanceId,
-                                            uFdiDtmIDataAccess.NodeSpecifier node,
+                                            uFdiDeviceAccess.NodeSpecifier node,
                                             AsyncCallback callback,
                                             object asyncState)
         {
@@ -886,13 +886,13 @@ using uFdiDtm = uFdiDtm;
             _Log.Info("UiDmsHandler (-) EndExitDirectAccess");
         }
         public IAsyncResult BeginCreateEditContext(string instanceId,
-                                                uFdiDtm2Data.EditContextReference editContextReference,
+                                                uFdiDtmData.EditContextReference editContextReference,
                                                 AsyncCallback asyncCallback,
                                                 object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCreateEditContext");
             IAsyncResult asyncResult = null;
-            Func<uFdiDtm2Data.EditContextReference> func = () =>
+            Func<uFdiDtmData.EditContextReference> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
                 uFdiDtm2.CreateEditContextRequestMessage requestMessage
@@ -940,11 +940,11 @@ using uFdiDtm = uFdiDtm;
             return asyncResult;
         }
 
-        public uFdiDtm2Data.EditContextReference EndCreateEditContext(IAsyncResult asyncResult)
+        public uFdiDtmData.EditContextReference EndCreateEditContext(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndCreateEditContext");
-            Func<uFdiDtm2Data.EditContextReference> func =
-                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtm2Data.EditContextReference>;
+            Func<uFdiDtmData.EditContextReference> func =
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtmData.EditContextReference>;
 
             if (func == null)
             {
@@ -955,7 +955,7 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginCloseEditContext(string instanceId,
-                                                   uFdiDtm2Data.EditContextReference editContextReference,
+                                                   uFdiDtmData.EditContextReference editContextReference,
                                                    AsyncCallback asyncCallback,
                                                    object asyncState)
         {
@@ -1010,14 +1010,14 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginCommitEditContext(string instanceId,
-                                                    uFdiDtm2Data.EditContextReference editContextReference,
+                                                    uFdiDtmData.EditContextReference editContextReference,
                                                     bool applyChanges,
                                                     AsyncCallback asyncCallback,
                                                     object asyncState)
         {
             _Log.Info("UiDmsHandler (+) BeginCommitEditContext");
             IAsyncResult asyncResult = null;
-            Func<uFdiDtm2Data.CommitResult> func = () =>
+            Func<uFdiDtmData.CommitResult> func = () =>
             {
                 string strInvokeId = Guid.NewGuid().ToString();
                 uFdiDtm2.CommitEditContextRequestMessage requestMessage 
@@ -1066,11 +1066,11 @@ using uFdiDtm = uFdiDtm;
             return asyncResult;
         }
 
-        public uFdiDtm2Data.CommitResult EndCommitEditContext(IAsyncResult asyncResult)
+        public uFdiDtmData.CommitResult EndCommitEditContext(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndCommitEditContext");
-            Func<uFdiDtm2Data.CommitResult> func =
-                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtm2Data.CommitResult>;
+            Func<uFdiDtmData.CommitResult> func =
+                (asyncResult as AsyncResult)?.AsyncDelegate as Func<uFdiDtmData.CommitResult>;
 
             if (func == null)
             {
@@ -1081,9 +1081,9 @@ using uFdiDtm = uFdiDtm;
         }
 
         public IAsyncResult BeginInvokeAction(string instanceId,
-                                                uFdiDtm2Data.EditContextReference editContextReference,
+                                                uFdiDtmData.EditContextReference editContextReference,
                                                 Guid invokeActionId,
-                                                uFdiDtmIDataAccess.NodeSpecifier node,
+                                                uFdiDeviceAccess.NodeSpecifier node,
                                                 AsyncCallback asyncCallback,
                                                 object asyncState)
         {
@@ -1155,7 +1155,7 @@ using uFdiDtm = uFdiDtm;
         }
         public IAsyncResult BeginSendActionResponse(string instanceId,
                                                 Guid transactionId, 
-                                                uFdiDtm2Data.ActionManagement.ActionResponseInfo response,
+                                                uFdiDtmData.ActionManagement.ActionResponseInfo response,
                                                 AsyncCallback asyncCallback,
                                                 object asyncState)
         {
@@ -1240,7 +1240,7 @@ using uFdiDtm = uFdiDtm;
             _Log.Info("UiDmsHandler (-) BeginGetUipPackageStream");
             return asyncOperation;
         }
-        public uFdiDtm2Data.Catalog.UipDownloadResult EndGetUipPackageStream(IAsyncResult asyncResult)
+        public uFdiDtmData.Catalog.UipDownloadResult EndGetUipPackageStream(IAsyncResult asyncResult)
         {
             _Log.Info("UiDmsHandler (+) EndGetUipPackageStream");
             FdtList<DtmResponseMessage> responseMessages = InvokeFunc<FdtList<DtmResponseMessage>>(() =>
@@ -1373,9 +1373,9 @@ using uFdiDtm = uFdiDtm;
             Dispose(true);
         }
 
-        private void Dispose(bool isDisposable)
+        private void Dispose(bool disposing)
         {
-            if (isDisposable)
+            if (disposing)
             {
                 if (_GuiComponent != null)
                 {

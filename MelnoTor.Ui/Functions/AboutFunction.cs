@@ -52,7 +52,7 @@ namespace MelnoTor.Ui.Functions
         protected override void Initialize(ProgressCallback progress)
         {
 			GetPackageInfo();
-			_Resources = GetResourceManger(Thread.CurrentThread.CurrentUICulture);
+			_Resources = GetResourceManager(Thread.CurrentThread.CurrentUICulture);
 		}
         
         /// <summary>
@@ -120,7 +120,7 @@ namespace MelnoTor.Ui.Functions
 			}
 		}
 
-		private ResourceManager GetResourceManger(CultureInfo culture)
+		private ResourceManager GetResourceManager(CultureInfo culture)
 		{
 			if (culture.Name == "en-US")
 			{
@@ -232,11 +232,11 @@ namespace MelnoTor.Ui.Functions
 			GetPackageInfoRequestMessage getPackageInfoReq = new GetPackageInfoRequestMessage(Guid.NewGuid().ToString());
 			try
 			{
-				IAsyncResult getPackageInfoID = _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { getPackageInfoReq }, null, delegate { }, null);
-				getPackageInfoID.AsyncWaitHandle.WaitOne();
+				IAsyncResult sendMessagesResult = _GuiComponent.DtmUiMessaging.BeginSendMessages(new FdtList<DtmRequestMessage> { getPackageInfoReq }, null, delegate { }, null);
+				sendMessagesResult.AsyncWaitHandle.WaitOne();
 
 				// end the Send messages
-				FdtList<DtmResponseMessage> dtmResponseMessage = _GuiComponent.DtmUiMessaging.EndSendMessages(getPackageInfoID);
+				FdtList<DtmResponseMessage> dtmResponseMessage = _GuiComponent.DtmUiMessaging.EndSendMessages(sendMessagesResult);
 
 				if (dtmResponseMessage == null || dtmResponseMessage.Count== 0)
 				{

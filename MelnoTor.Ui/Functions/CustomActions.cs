@@ -147,11 +147,11 @@ namespace MelnoTor.Ui.Functions
                     this._ActiveEditContext.DeviceUiHostViewModel.IsShowProgressView = true;
                     try
                     {
-                        this._ActiveEditContext.BeginCommit((AsyncCallback)delegate (IAsyncResult AsyncResult)
+                        this._ActiveEditContext.BeginCommit((AsyncCallback)delegate (IAsyncResult asyncResult)
                         {
                             try
                             {
-                                activeEditContext.EndCommit(AsyncResult);
+                                activeEditContext.EndCommit(asyncResult);
                             }
                             catch (Exception ex)
                             {
@@ -179,11 +179,11 @@ namespace MelnoTor.Ui.Functions
                     this._ActiveEditContext.DeviceUiHostViewModel.IsShowProgressView = true;
                     try
                     {
-                        this._ActiveEditContext.BeginRevert((AsyncCallback)delegate (IAsyncResult AsyncResult)
+                        this._ActiveEditContext.BeginRevert((AsyncCallback)delegate (IAsyncResult asyncResult)
                         {
                             try
                             {
-                                activeEditContext.EndRevert(AsyncResult);
+                                activeEditContext.EndRevert(asyncResult);
                             }
                             catch (Exception ex)
                             {

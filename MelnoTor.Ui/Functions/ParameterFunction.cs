@@ -258,18 +258,18 @@ namespace MelnoTor.Ui.Functions
             var getPackageInfoRequestMessage = new GetPackageInfoRequestMessage(System.Guid.NewGuid().ToString());
             try
             {
-                var MessagingInterface = this._GuiComponent.DtmUiMessaging;
+                var messaging = this._GuiComponent.DtmUiMessaging;
                 var messageList = new FdtList<DtmRequestMessage> { getPackageInfoRequestMessage };
-                var responseFromLM = MessagingInterface.BeginSendMessages(messageList, null, delegate { }, null);
-                responseFromLM.AsyncWaitHandle.WaitOne();
+                var sendMessagesResult = messaging.BeginSendMessages(messageList, null, delegate { }, null);
+                sendMessagesResult.AsyncWaitHandle.WaitOne();
                         
                 //Request to send message to Host is complete.
-                var res = this._GuiComponent.DtmUiMessaging.EndSendMessages(responseFromLM);
-                if (res == null || res.Count == 0)
+                var responseMessages = this._GuiComponent.DtmUiMessaging.EndSendMessages(sendMessagesResult);
+                if (responseMessages == null || responseMessages.Count == 0)
                 {
                     return;
                 }
-                var packageInfo = res.First() as uFdiDtm2.Messages.GetPackageInfoMessage;
+                var packageInfo = responseMessages.First() as uFdiDtm2.Messages.GetPackageInfoMessage;
                 if (packageInfo == null || packageInfo.PackageInfo == null)
                 {
                     return;

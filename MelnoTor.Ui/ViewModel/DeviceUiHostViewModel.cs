@@ -166,7 +166,7 @@ namespace MelnoTor.Ui.ViewModel
             _DtmDescription = "Reading and setting parameters of the multi-channel stationary gas analyzer ZENTARIA Advant";
 
             // Init Resource Manager
-            _Resources = GetResourceManger(Thread.CurrentThread.CurrentUICulture);
+            _Resources = GetResourceManager(Thread.CurrentThread.CurrentUICulture);
             IdentificationDeviceName = _Resources.GetString("Res_Device_Name");
 
             IdentificationDescription = _Resources.GetString("Res_Description");
@@ -201,7 +201,7 @@ namespace MelnoTor.Ui.ViewModel
             Initialize(Thread.CurrentThread.CurrentUICulture.LCID);
         }
 
-        private ResourceManager GetResourceManger(CultureInfo culture)
+        private ResourceManager GetResourceManager(CultureInfo culture)
         {
             if (culture.Name == "en-US")
             {
@@ -251,9 +251,9 @@ namespace MelnoTor.Ui.ViewModel
             return _UiDmsHandler.ShowUserDialog(title, messageBoxText, icon, buttons);
         }
 
-        protected override void OnDispose(bool isDisposable)
+        protected override void OnDispose(bool disposing)
         {
-            base.OnDispose(isDisposable);
+            base.OnDispose(disposing);
         }
     }
 }

@@ -353,9 +353,9 @@ namespace uFdiDtm.DeviceUI.ViewModel
         }
 
         /// <summary>Closes the edit contexts.</summary>
-        protected virtual void OnDispose(bool isDisposable)
+        protected virtual void OnDispose(bool disposing)
         {
-            if (isDisposable)
+            if (disposing)
             {
                 EditContextManager.Dispose();
             }
