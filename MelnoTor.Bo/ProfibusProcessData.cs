@@ -40,7 +40,7 @@ namespace MelnoTor.Bo
             Dpv1IOSignalInfo profibusDpv1IoSignalInfo = new Dpv1IOSignalInfo
             {
                 DatatypeInfo = new ProfibusDatatypeInfo(ProfibusDatatype.ProfibusFloat, 4),
-                Api = (byte)0,
+                Api = 0,
                 BitLength = 32,
                 BitPosition = 0,
                 Index = 9,

@@ -375,7 +375,7 @@ namespace MelnoTor.Bo.DeviceModel
                 throw new InvalidCastException("CancelDisConnect : Argument asyncResult is not a AsyncOperation<bool> type.");
             }
 
-            ((asyncResult as AsyncOperation<bool>) as AsyncOperation).Cancel();
+            (asyncResult as AsyncOperation).Cancel();
             _Log.Info("DeviceDtmBOModel (-) CancelDisconnect");
         }
 

@@ -206,9 +206,7 @@ namespace MelnoTor.Bo.Jobs
                 vmrInfo.Revision = catalogItem.DeviceTypes.FirstOrDefault().SupportedDeviceVersions;
             }
 
-            uFdiDtm.Common.CommunicationProfileInfo commProfileInfo = new uFdiDtm.Common.CommunicationProfileInfo(vmrInfo, commProtocol);
-
-            return commProfileInfo;
+            return new uFdiDtm.Common.CommunicationProfileInfo(vmrInfo, commProtocol);
         }
 
         /// <summary>

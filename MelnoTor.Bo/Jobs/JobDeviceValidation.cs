@@ -65,7 +65,7 @@ namespace MelnoTor.Bo.Jobs
                     if (!string.IsNullOrEmpty(validationMessage))
                     {
                         _Logger.Error($"DeviceValidation::Invalid Device Type code is connected. Additional Info -{validationMessage}");
-                        _ErrorCallBack($"Invalid Device Type code is connected. {"\n"}Additional Info - {validationMessage}");
+                        _ErrorCallBack($"Invalid Device Type code is connected. \nAdditional Info - {validationMessage}");
                     }
                     ((AsyncOperation<object>)this._AsyncResult).Complete(string.IsNullOrEmpty(validationMessage));
                 }, null);

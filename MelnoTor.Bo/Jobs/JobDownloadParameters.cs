@@ -92,7 +92,7 @@ namespace MelnoTor.Bo.Jobs
         {
             if (_FdiServiceClient == null)
             {
-                _Log.Error($"JobDownloadParameters:: Execute: _FdiServiceClient is null");
+                _Log.Error("JobDownloadParameters:: Execute: _FdiServiceClient is null");
                 ((AsyncOperation<object>)this._AsyncResult).Complete(false);
                 return;
             }
@@ -114,7 +114,7 @@ namespace MelnoTor.Bo.Jobs
                     {
                         if (!string.IsNullOrEmpty(_ErrorString.ToString()) && _ErrorCallback != null)
                         {
-                            _ErrorCallback($"{_ErrorString.ToString()}");
+                            _ErrorCallback(_ErrorString.ToString());
                         }
                         ((AsyncOperation<object>)this._AsyncResult).Complete(false);
                     }

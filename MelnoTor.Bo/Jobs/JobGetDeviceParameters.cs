@@ -74,7 +74,7 @@ namespace MelnoTor.Bo.Jobs
                 foreach (ParameterInformation param in _ParameterMap)
                 {
                     parameterCount++;
-                    short prog = (short)(((float)parameterCount / (float)totalCount) * (float)100);
+                    short prog = (short)((float)parameterCount / totalCount * 100);
                     _ProgressCallback(new ProgressInfo(prog));
                     Data item = new Data()
                     {

@@ -67,7 +67,7 @@ namespace MelnoTor.Bo.Jobs
                                              
                             if (result == null || result.Value == null || result.DataType == uFDI.Infrastructure.Datatypes.DataType.ValueUnknown)
                             {
-                                _Log.Error(String.Format("JobGetDeviceStatus::Execute::" + EXCEPTIONMESSAGE + ", return value as null"));
+                                _Log.Error("JobGetDeviceStatus::Execute::" + EXCEPTIONMESSAGE + ", return value as null");
                                 deviceStatus.StatusFlag = StatusFlag.Failure;
                                 deviceStatus.DeviceInitiatedCommunication = true;
                                 deviceStatus.StatusInformation = new FdtList<EnumEntry>() 
@@ -76,7 +76,7 @@ namespace MelnoTor.Bo.Jobs
                                 };
                                 return;
                             }
-                            deviceStatus.StatusFlag = GetDeviceStatusFlag(Convert.ToInt32(result.Value)); ;
+                            deviceStatus.StatusFlag = GetDeviceStatusFlag(Convert.ToInt32(result.Value));
                             deviceStatus.DeviceInitiatedCommunication = true;
                         }
                         catch (Exception ex)

@@ -97,10 +97,10 @@ namespace MelnoTor.Bo.Jobs
                 InstanceDataParameter onlineParameter = OnlineParams.ToList().Find(S => S.Name.Equals(instanceParameter.Name));
                 if (onlineParameter != null)
                 {
-                    string dataManagementValue = onlineParameter.Value == null || onlineParameter.Value == null || (onlineParameter.Value as ReadResult).Value == null || (onlineParameter.Value as ReadResult).Value.Value == null ?
+                    string dataManagementValue = onlineParameter.Value == null || (onlineParameter.Value as ReadResult).Value == null || (onlineParameter.Value as ReadResult).Value.Value == null ?
                                                                                                         string.Empty : (onlineParameter.Value as ReadResult).Value.Value.ToString();
 
-                    string instanceValue = instanceParameter.Value == null || instanceParameter.Value == null || (instanceParameter.Value as ReadResult).Value == null || (instanceParameter.Value as ReadResult).Value.Value == null  ?
+                    string instanceValue = instanceParameter.Value == null || (instanceParameter.Value as ReadResult).Value == null || (instanceParameter.Value as ReadResult).Value.Value == null  ?
                                                                                                     string.Empty  : (instanceParameter.Value as ReadResult).Value.Value.ToString();
                     
                     if (!dataManagementValue.Equals(instanceValue))
@@ -124,7 +124,7 @@ namespace MelnoTor.Bo.Jobs
                     }
                 }
             }
-            if (isEqual == true)
+            if (isEqual)
             {
                 result.IsDifferent = false;
                 _Log.Debug("JobOnlineCompare::Compare: Values are equal");
@@ -164,7 +164,7 @@ namespace MelnoTor.Bo.Jobs
                         {
                             try
                             {
-                                bool isLive = editContextRef == EditContextReference.OnlineParameters ? true : false;
+                                bool isLive = editContextRef == EditContextReference.OnlineParameters;
                                 uDTMList<ReadSpecifier> readspecifiers = new uDTMList<ReadSpecifier>();
                                 foreach (BrowseResult browseresult in browseResults)
                                 {
@@ -201,7 +201,7 @@ namespace MelnoTor.Bo.Jobs
                                         }
                                         catch (Exception ex)
                                         {
-                                            _Log.Exception(String.Format("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured"), ex);
+                                            _Log.Exception("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured", ex);
                                         }
                                         finally
                                         {
@@ -216,7 +216,7 @@ namespace MelnoTor.Bo.Jobs
                             }
                             catch (Exception ex)
                             {
-                                _Log.Exception(String.Format("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured"), ex);
+                                _Log.Exception("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured", ex);
                                 readframe.Continue = false;
                             }
                         }
@@ -227,7 +227,7 @@ namespace MelnoTor.Bo.Jobs
                     }
                     catch (Exception ex)
                     {
-                        _Log.Exception(String.Format("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured"), ex);
+                        _Log.Exception("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured", ex);
                         readframe.Continue = false;
                     }
                }, null);
@@ -235,7 +235,7 @@ namespace MelnoTor.Bo.Jobs
             }
             catch (Exception ex)
             {
-                _Log.Exception(String.Format("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured"), ex);
+                _Log.Exception("JobOnlineCompare::GetParameterCollection:" + EXCEPTIONMESSAGE + ", exception occured", ex);
                 readframe.Continue = false;
                 return null;
             }

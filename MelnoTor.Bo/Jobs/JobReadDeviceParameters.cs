@@ -144,68 +144,67 @@ namespace MelnoTor.Bo.Jobs
         }
         public static DataValue ToFdtDataValue(Datatype dataType, object value)
         {
-            DataValue data = null;
             if (value == null)
             {
-                return data;
+                return null;
             }
             switch (dataType)
             {
                 case Datatype.ByteType:
                     byte valueByte = 0;
                     if (!byte.TryParse(value.ToString(), out valueByte))
-                        return data;
+                        return null;
                     return new ByteValue(valueByte);
                 case Datatype.SignedByteType:
                     sbyte signedByteValue = 0;
                     if (!sbyte.TryParse(value.ToString(), out signedByteValue))
-                        return data;
+                        return null;
                     return new SignedByteValue(signedByteValue);
                 case Datatype.IntType:
                     int valueInt = 0;
                     if (!int.TryParse(value.ToString(), out valueInt))
-                        return data;
+                        return null;
                     return new IntValue(valueInt);
                 case Datatype.UIntType:
                     uint uintValue = 0;
                     if (!uint.TryParse(value.ToString(), out uintValue))
-                        return data;
+                        return null;
                     return new UIntValue(uintValue);
                 case Datatype.LongType:
                     long valueLong = 0;
                     if (!long.TryParse(value.ToString(), out valueLong))
-                        return data;
+                        return null;
                     return new LongValue(valueLong);
                 case Datatype.ULongType:
                     ulong uLongValue = 0;
                     if (!ulong.TryParse(value.ToString(), out uLongValue))
-                        return data;
+                        return null;
                     return new ULongValue(uLongValue);
                 case Datatype.FloatType:
                     float floatValue = 0.0f;
                     if (!float.TryParse(value.ToString(), out floatValue))
-                        return data;
+                        return null;
                     return new FloatValue(floatValue);
                 case Datatype.DoubleType:
                     double doubleValue = 0;
                     if (!double.TryParse(value.ToString(), out doubleValue))
-                        return data;
+                        return null;
                     return new DoubleValue(doubleValue);
                 case Datatype.DateTimeType:
                 case Datatype.DateType:
                     DateTime dateValue;
                     if (!DateTime.TryParse(value.ToString(), out dateValue))
-                        return data;
+                        return null;
                     return new DateTimeValue(dateValue);
                 case Datatype.TimeType:
                     TimeSpan timeValue;
                     if (!TimeSpan.TryParse(value.ToString(), out timeValue))
-                        return data;
+                        return null;
                     return new TimeSpanValue(timeValue);
                 case Datatype.BooleanType:
                     bool boolValue;
                     if (!bool.TryParse(value.ToString(), out boolValue))
-                        return data;
+                        return null;
                     return new BooleanValue(boolValue);
                 case Datatype.StringType:
                     return new StringValue(value.ToString());
@@ -214,7 +213,7 @@ namespace MelnoTor.Bo.Jobs
                     byte[] byteArray = new byte[(byteString.Length + 1) / 2];
                     long hexNumber;
                     if (!long.TryParse(byteString, System.Globalization.NumberStyles.HexNumber, null, out hexNumber))
-                        return data;
+                        return null;
                     byte[] hexBytes = BitConverter.GetBytes(hexNumber);
                     Array.Reverse(hexBytes);
                     Array.Copy(hexBytes, hexBytes.Length - byteArray.Length, byteArray, 0, byteArray.Length);

@@ -64,7 +64,7 @@ namespace MelnoTor.Bo.Jobs
                 {
                     try
                     {
-                        if (_FdiServiceClient.EndUpload(result).ResultCode == StatusCode.Good && (_IsUploadFailed == false))
+                        if (_FdiServiceClient.EndUpload(result).ResultCode == StatusCode.Good && !_IsUploadFailed)
                         {
                             (_AsyncResult as AsyncOperation<Object>).Complete(true);
                         }
