@@ -157,8 +157,6 @@ namespace MelnoTor.Bo
 
         protected override void ProcessMessages(ManualDtmOperation<IEnumerable<DtmResponseMessage>> operation, IEnumerable<DtmRequestMessage> requestMessages, Fdt.Dtm.CommonComponent.Infrastructure.DtmOperations.DtmOperationCancellationToken cancellationToken)
         {
-            var responseMessages = new List<DtmResponseMessage>();
-
             foreach (var message in requestMessages)
             {
                 try

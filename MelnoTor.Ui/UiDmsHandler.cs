@@ -21,7 +21,6 @@ namespace MelnoTor.Ui
 
 {
 using uFdiDtm2 = uFdiDtm2.Messages;
-using uFdiDtm = uFdiDtm;
     public class UiDmsHandler : uFdiDtm.DeviceUI.IUiDmsHandler, IDisposable
     {
         protected Dictionary<string, IAsyncResult> _InvokeIdMap = null;
